@@ -1,0 +1,14 @@
+using System;
+
+namespace QuateRo
+{
+    public class ActivateEventArgs : EventArgs
+    {
+        public string[] Args { get; private set; }
+
+        public ActivateEventArgs(string[] args)
+        {
+            Args = args;
+        }
+    }
+}

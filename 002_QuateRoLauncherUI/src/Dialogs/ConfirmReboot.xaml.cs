@@ -1,0 +1,25 @@
+using System.Windows;
+
+namespace QuateRo.Launcher.UI.Dialogs
+{
+	public partial class ConfirmReboot
+	{
+		public ConfirmReboot()
+		{
+			InitializeComponent();
+		}
+
+		/// <summary>
+		/// Setting DialogResult closes the dialog. ShowDialog then returns true.
+		/// </summary>
+		public void Reboot(object sender, RoutedEventArgs e)
+		{
+			DialogResult = true;
+		}
+
+		public void Cancel(object sender, RoutedEventArgs e)
+		{
+			DialogResult = false;
+		}
+	}
+}
