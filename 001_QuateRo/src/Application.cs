@@ -584,7 +584,7 @@ namespace QuateRo
             Stream stream;
             try
             {
-                stream = new FileStream(path, FileMode.OpenOrCreate);
+                stream = new FileStream(path, FileMode.Create);
             }
             catch
             {

@@ -39,7 +39,7 @@ namespace QuateRo
 			value = default(T);
 		}
 
-		public static void DisposeIgnoreExceptions<T>(T value)
+		public static void DisposeIgnoreExceptions<T>(this T value)
 		{
 			var disposable = value as IDisposable;
 			if (disposable != null)

@@ -37,7 +37,7 @@ public static class ParseHelpers
 		/// <summary>
 		/// Subtraction ignores DateTime.Kind, so a local time is treated as if it were UTC.
 		/// </summary>
-		public static double DateTimeToUnixTime(DateTime date)
+		public static double DateTimeToUnixTime(this DateTime date)
 		{
 				return (date - UnixEpoch).TotalSeconds;
 		}

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
-using BTRegistry;
-using BTSettings;
 using System.Management;
 using System.Reflection;
 

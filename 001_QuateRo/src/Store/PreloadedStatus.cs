@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
 
-using QuateRo.Common;
 
 namespace QuateRo.Store
 {

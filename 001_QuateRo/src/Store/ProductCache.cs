@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using QuateRo.Store;
-using QuateRo.Core.Configuration;
 using QuateRo.CachedData;
 using System.Diagnostics;
 

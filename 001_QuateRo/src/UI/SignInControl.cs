@@ -4,7 +4,6 @@ using System.Security;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using QuateRo.Exceptions;
 
 namespace QuateRo.UI
 {

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 
 using QuateRo.Launcher.UI;
 using QuateRo.Launcher.Tasks;
-using QuateRo.Tools;
 
 #endregion // Using Directives
 

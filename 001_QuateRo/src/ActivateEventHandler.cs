@@ -1,0 +1,4 @@
+namespace QuateRo
+{
+	public delegate void ActivateEventHandler(object sender, ActivateEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace QuateRo
+{
+	public delegate void FetchRequestCompletedEventHandler(object sender, FetchRequestCompletedEventArgs e);
+}

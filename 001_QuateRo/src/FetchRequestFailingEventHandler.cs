@@ -1,0 +1,4 @@
+namespace QuateRo
+{
+	public delegate void FetchRequestFailingEventHandler(object sender, FetchRequestFailingEventArgs e);
+}

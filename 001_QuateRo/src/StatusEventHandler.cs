@@ -1,0 +1,4 @@
+namespace QuateRo
+{
+	public delegate void StatusEventHandler(object sender, StatusEventArgs e);
+}

@@ -1,0 +1,101 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Threading;
+using HarmonyLib;
+
+namespace System.Runtime.CompilerServices
+{
+	[AttributeUsage(AttributeTargets.Method, Inherited = false)]
+	internal sealed class ModuleInitializerAttribute : Attribute
+	{
+	}
+}
+
+namespace QuateRo.Tests
+{
+	/// <summary>
+	/// Mono's WindowsBase leaves parts of the dispatcher unfinished: DispatcherObject.VerifyAccess
+	/// always throws, and every synchronous Dispatcher.Invoke and the BeginInvoke overloads that
+	/// take the delegate first throw NotImplementedException. When the tests run under Mono, these
+	/// are redone here on top of the parts Mono does implement (CheckAccess and
+	/// BeginInvoke(priority, delegate)), so the product's dispatcher code runs as it does on .NET.
+	/// </summary>
+	internal static class MonoDispatcherFix
+	{
+		[System.Runtime.CompilerServices.ModuleInitializer]
+		internal static void Apply()
+		{
+			if (Type.GetType("Mono.Runtime") == null)
+				return;
+			var harmony = new Harmony("QuateRo.Tests.MonoDispatcherFix");
+			harmony.Patch(AccessTools.Method(typeof(DispatcherObject), "VerifyAccess"),
+				prefix: new HarmonyMethod(typeof(MonoDispatcherFix), "VerifyAccess"));
+			foreach (var method in typeof(Dispatcher).GetMethods(BindingFlags.Public | BindingFlags.Instance))
+			{
+				var parameters = method.GetParameters();
+				if (method.Name == "Invoke" || (method.Name == "BeginInvoke" && parameters[0].ParameterType == typeof(Delegate)))
+harmony.Patch(method, prefix: new HarmonyMethod(typeof(MonoDispatcherFix), "Invoke"));
+			}
+		}
+
+		private static bool VerifyAccess(DispatcherObject __instance)
+		{
+			if (!__instance.CheckAccess())
+				throw new InvalidOperationException("The calling thread cannot access this object because a different thread owns it.");
+			return false;
+		}
+
+		private static bool Invoke(Dispatcher __instance, MethodBase __originalMethod, object[] __args, ref object __result)
+		{
+			var parameters = __originalMethod.GetParameters();
+			var method = (Delegate)__args.First(a => a is Delegate);
+			var priority = DispatcherPriority.Normal;
+			object[] args = null;
+			for (int i = 0; i < parameters.Length; i++)
+			{
+				if (parameters[i].ParameterType == typeof(DispatcherPriority))
+					priority = (DispatcherPriority)__args[i];
+				else if (parameters[i].Name == "arg")
+					args = new[] { __args[i] };
+				else if (parameters[i].Name == "args" && __args[i] != null)
+					args = (args ?? new object[0]).Concat((object[])__args[i]).ToArray();
+			}
+
+			if (__originalMethod.Name == "BeginInvoke")
+			{
+				__result = __instance.BeginInvoke(priority, (Action)(() => Call(method, args)));
+				return false;
+			}
+			if (__instance.CheckAccess())
+			{
+				__result = Call(method, args);
+				return false;
+			}
+
+			object result = null;
+			Exception error = null;
+			using (var done = new ManualResetEvent(false))
+			{
+				__instance.BeginInvoke(priority, (Action)(() =>
+				{
+					try { result = Call(method, args); }
+					catch (Exception ex) { error = ex; }
+					finally { done.Set(); }
+				}));
+				done.WaitOne();
+			}
+			if (error != null)
+				throw error;
+			__result = result;
+			return false;
+		}
+
+		private static object Call(Delegate method, object[] args)
+		{
+			try { return method.DynamicInvoke(args); }
+			catch (TargetInvocationException ex) { throw ex.InnerException; }
+		}
+	}
+}
