@@ -69,7 +69,7 @@ namespace QuateRo.Messaging
 			// Heartbeat in seconds, letting either side notice a dead peer within about a minute.
 			f.RequestedHeartbeat = 60;
 			f.HostName = connectParams.Host;
-			f.Protocol = Protocols.AMQP_0_8;
+			f.Protocol = Protocols.AMQP_0_9_1;
 			try
 			{
 				connection = f.CreateConnection();

@@ -53,7 +53,7 @@ namespace QuateRo.Messaging
 			{
 				channel = connection.CreateChannel();
 				consumer = new QueueingBasicConsumer(channel);
-				channel.BasicConsume(connection.Parameters.ListenQueue, null, consumer);
+				channel.BasicConsume(connection.Parameters.ListenQueue, false, consumer);
 			}
 			catch (Exception error)
 			{

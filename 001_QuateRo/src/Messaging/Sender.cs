@@ -76,17 +76,19 @@ namespace QuateRo.Messaging
 		{
 			VerifyAccess();
 
-			Helpers.DisposeAndClearIgnoreExceptions(ref props);
-			Helpers.DisposeAndClearIgnoreExceptions(ref channel);
-
-			// The extra release wakes the worker, which exits once it finds the queue empty and
-			// workerThread null.
-			if (workerThread != null)
+			// The extra release wakes the worker, which publishes what is still queued and exits
+			// once it finds the queue empty and workerThread null; the channel closes after that.
+			var worker = workerThread;
+			if (worker != null)
 			{
 				workerThread = null;
 				queueSem.Release();
 				queueSem = null;
+				worker.Join();
 			}
+
+			Helpers.DisposeAndClearIgnoreExceptions(ref props);
+			Helpers.DisposeAndClearIgnoreExceptions(ref channel);
 		}
 
 

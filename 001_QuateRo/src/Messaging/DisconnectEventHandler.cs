@@ -1,0 +1,4 @@
+namespace QuateRo.Messaging
+{
+	public delegate void DisconnectEventHandler(object sender, DisconnectEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace QuateRo.Messaging
+{
+	public delegate void NewExtraKeyEventHandler(object sender, NewExtraKeyEventArgs e);
+}

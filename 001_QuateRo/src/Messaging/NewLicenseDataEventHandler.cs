@@ -1,0 +1,4 @@
+namespace QuateRo.Messaging
+{
+	public delegate void NewLicenseDataEventHandler(object sender, NewLicenseDataEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace QuateRo.Messaging
+{
+	public delegate void ProductDataUpdatedEventHandler(object sender, ProductDataUpdatedEventArgs e);
+}
