@@ -32,7 +32,7 @@ namespace QuateRo
         /// Indicates whether this License has any special keys
         /// to it (usually for third party applications that uses BeamTransfer)
         /// </summary>
-        public bool HasKeys { get; private set; }
+        public bool HasKeys { get; internal set; }
 
         public LicensedProductInfo(
             ProductID productId,

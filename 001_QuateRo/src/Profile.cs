@@ -107,10 +107,10 @@ namespace QuateRo
 			{
 				if (httpKey == value) return;
 				httpKey = value;
-				OnPropertyChanged(HttpKey_ChangedArgs);
+				OnPropertyChanged(WebSeedsKey_ChangedArgs);
 			}
 		}
-		private static readonly PropertyChangedEventArgs HttpKey_ChangedArgs = new PropertyChangedEventArgs("HttpKey");
+		private static readonly PropertyChangedEventArgs WebSeedsKey_ChangedArgs = new PropertyChangedEventArgs("WebSeedsKey");
 
 
 		private ReadOnlyCollection<string> webSeeds = CollectionHelpers.EmptyCollection<string>.Instance;
@@ -195,6 +195,7 @@ namespace QuateRo
 				int index = CollectionHelpers.Find(Items, x => x.ProductID == productId);
 				if (index == -1) throw new ArgumentOutOfRangeException(string.Format("Could not find {0} in LicensedProductCache", productId.Value));
 				this[index].ExtraKeys.Add(key, value);
+				this[index].HasKeys = true;
 			}
 
 			internal void UpdateTo(LicensedProductCache newLicenses)

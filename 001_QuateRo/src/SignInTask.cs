@@ -63,7 +63,7 @@ namespace QuateRo
 					case WebExceptionStatus.NameResolutionFailure:
 					case WebExceptionStatus.ConnectFailure:
 					case WebExceptionStatus.Timeout:
-						Trace.Error(Trace.Launch, "Failed to contact server on sign in", ex);
+						Trace.Error(Trace.Launch, ex, "Failed to contact server on sign in");
 						throw new CodedErrorException(LoginFailureCode.ServerUnavailable);
 
 					case WebExceptionStatus.ReceiveFailure:
@@ -74,7 +74,7 @@ namespace QuateRo
 					case WebExceptionStatus.KeepAliveFailure:
 					case WebExceptionStatus.ProxyNameResolutionFailure:
 					case WebExceptionStatus.MessageLengthLimitExceeded:
-						Trace.Error(Trace.Launch, "Failed to contact server on sign in", ex);
+						Trace.Error(Trace.Launch, ex, "Failed to contact server on sign in");
 						throw new CodedErrorException(LoginFailureCode.InvalidResponse, ex);
 
 					case WebExceptionStatus.ProtocolError:

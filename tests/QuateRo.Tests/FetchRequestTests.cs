@@ -7,6 +7,11 @@ namespace QuateRo.Tests
 {
 	public class FetchRequestTests
 	{
+		public FetchRequestTests()
+		{
+			MonoDispatcherFix.Ensure();
+		}
+
 		[Fact]
 		public void ResponseGoesToHandlerAndCompletes()
 		{

@@ -8,6 +8,11 @@ namespace QuateRo.Tests
 {
 	public class ListenerTests
 	{
+		public ListenerTests()
+		{
+			MonoDispatcherFix.Ensure();
+		}
+
 		[Fact]
 		public void EachServerNoticeRaisesItsEventAndBadOnesAreDropped()
 		{

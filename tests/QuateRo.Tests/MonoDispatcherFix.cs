@@ -5,14 +5,6 @@ using System.Threading;
 using System.Windows.Threading;
 using HarmonyLib;
 
-namespace System.Runtime.CompilerServices
-{
-	[AttributeUsage(AttributeTargets.Method, Inherited = false)]
-	internal sealed class ModuleInitializerAttribute : Attribute
-	{
-	}
-}
-
 namespace QuateRo.Tests
 {
 	/// <summary>
@@ -21,11 +13,18 @@ namespace QuateRo.Tests
 	/// take the delegate first throw NotImplementedException. When the tests run under Mono, these
 	/// are redone here on top of the parts Mono does implement (CheckAccess and
 	/// BeginInvoke(priority, delegate)), so the product's dispatcher code runs as it does on .NET.
+	/// Test classes that use the product's dispatcher objects call <see cref="Ensure"/> first.
 	/// </summary>
 	internal static class MonoDispatcherFix
 	{
-		[System.Runtime.CompilerServices.ModuleInitializer]
-		internal static void Apply()
+		/// <summary>
+		/// Does nothing: the static constructor has patched, once, before any caller goes on.
+		/// </summary>
+		internal static void Ensure()
+		{
+		}
+
+		static MonoDispatcherFix()
 		{
 			if (Type.GetType("Mono.Runtime") == null)
 				return;

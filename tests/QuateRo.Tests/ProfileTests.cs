@@ -90,5 +90,19 @@ namespace QuateRo.Tests
 			Assert.Same(snapshot.LicensedProducts[new ProductID(9)], profile.LicensedProducts[new ProductID(9)]);
 			Assert.True(profile.LicensedProducts.Contains(new ProductID(8)));
 		}
+
+		[Fact]
+		public void ExtraKeyFromServerNoticeMarksTheLicenceAsHavingKeys()
+		{
+			var reply = "<Profile id=\"Ab12Cd34Ef56Gh78\"><Name>Ann</Name><LicensedProducts>" +
+				"<Product id=\"7\"><EncKey>AQID</EncKey></Product></LicensedProducts></Profile>";
+			var profile = Profile.Deserialize(new MemoryStream(Encoding.UTF8.GetBytes(reply)), "ann@example.org");
+			Assert.False(profile.LicensedProducts[new ProductID(7)].HasKeys);
+
+			profile.LicensedProducts.AddExtraKey(new ProductID(7), "cd", "K-1");
+
+			Assert.True(profile.LicensedProducts[new ProductID(7)].HasKeys);
+			Assert.Equal("K-1", profile.LicensedProducts[new ProductID(7)].ExtraKeys["cd"]);
+		}
 	}
 }

@@ -83,8 +83,8 @@ namespace QuateRo.Messaging
 			{
 				workerThread = null;
 				queueSem.Release();
-				queueSem = null;
 				worker.Join();
+				queueSem = null;
 			}
 
 			Helpers.DisposeAndClearIgnoreExceptions(ref props);

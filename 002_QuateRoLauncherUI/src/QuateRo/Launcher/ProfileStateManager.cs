@@ -520,14 +520,14 @@ namespace QuateRo.Launcher
 		/// <summary>
 		/// No action is needed for these callbacks.
 		/// </summary>
-		void QuateRo.Launcher.SignInState.IListener.OnCredentialsChanged() {}
-		void QuateRo.Launcher.SignInState.IListener.OnIsSigningInChanged() {}
+		void SignInState.IListener.OnCredentialsChanged() {}
+		void SignInState.IListener.OnIsSigningInChanged() {}
 
 		/// <summary>
 		/// Repeated sign-ins to the same profile are ignored. Loading is deferred to the
 		/// dispatcher.
 		/// </summary>
-		void QuateRo.Launcher.SignInState.IListener.OnSignedIn(Profile newProfile)
+		void SignInState.IListener.OnSignedIn(Profile newProfile)
 		{
 			if (signInProfile == newProfile)
 				return;
@@ -537,7 +537,7 @@ namespace QuateRo.Launcher
 			DispatcherHelpers.DeferredInvoke(Dispatcher, HandleSignedIn);
 		}
 
-		void QuateRo.Launcher.SignInState.IListener.OnSignedOut()
+		void SignInState.IListener.OnSignedOut()
 		{
 			// Already signed out, so there is nothing to unload.
 			if (signInProfile == null)
@@ -547,7 +547,7 @@ namespace QuateRo.Launcher
 			DispatcherHelpers.DeferredInvoke(Dispatcher, HandleSignedOut);
 		}
 
-		void QuateRo.Launcher.SignInState.IListener.OnSignInAttemptFailed(Exception ex) {}
+		void SignInState.IListener.OnSignInAttemptFailed(Exception ex) {}
 		
 		#endregion
 
