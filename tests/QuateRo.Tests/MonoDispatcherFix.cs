@@ -13,15 +13,19 @@ namespace QuateRo.Tests
 	/// take the delegate first throw NotImplementedException. When the tests run under Mono, these
 	/// are redone here on top of the parts Mono does implement (CheckAccess and
 	/// BeginInvoke(priority, delegate)), so the product's dispatcher code runs as it does on .NET.
-	/// Test classes that use the product's dispatcher objects call <see cref="Ensure"/> first.
+	/// Mono's DispatcherObject also finds its dispatcher only if its thread already has one, where
+	/// .NET's makes it. Test classes that use the product's dispatcher objects call
+	/// <see cref="Ensure"/> first.
 	/// </summary>
 	internal static class MonoDispatcherFix
 	{
 		/// <summary>
-		/// Does nothing: the static constructor has patched, once, before any caller goes on.
+		/// Gives the calling thread its dispatcher; the static constructor has patched, once,
+		/// before any caller goes on.
 		/// </summary>
 		internal static void Ensure()
 		{
+			Dispatcher.CurrentDispatcher.GetHashCode();
 		}
 
 		static MonoDispatcherFix()

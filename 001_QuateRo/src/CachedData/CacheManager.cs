@@ -386,6 +386,16 @@ namespace QuateRo.CachedData
 
 		void CacheObjectData(CacheObjectType[] objects, HashSet<long> bucketsToWrite, int s)
 		{
+			// Past the last object, the touched buckets that hold no object any more lose their
+			// info.xml, so that deleted objects don't come back at the next start.
+			if (s >= objects.Length)
+			{
+				foreach (long emptyBucket in bucketsToWrite)
+					IoHelpers.DeleteFileEatException(Path.Combine(cacheDir, GetBucketEntryName(emptyBucket, "info.xml")));
+				AddDeferredAction(SaveCacheInfo);
+				return;
+			}
+
 			// This finds the run of objects that share the bucket of objects[s], ending at
 			// bucketIndex. It assumes CompareIDs orders IDs so that all IDs in one bucket are
 			// adjacent; otherwise a bucket's info.xml would be written more than once, each time
@@ -420,15 +430,10 @@ namespace QuateRo.CachedData
 				// server.
 				WriteCacheData(cachePath, memOut);
 			}
+			bucketsToWrite.Remove(bucketStart);
 
 			// info.xml at the top level, with MaxMetadataVersion, is saved only after every bucket
 			// file has been written.
-			if (bucketIndex >= objects.Length)
-			{
-				AddDeferredAction(SaveCacheInfo);
-				return;
-			}
-
 			AddDeferredAction(delegate() { CacheObjectData(objects, bucketsToWrite, bucketIndex); });
 		}
 
@@ -724,7 +729,7 @@ namespace QuateRo.CachedData
 		protected virtual CacheObject CreateCacheSubObject(Type type, CacheObject parentObject, CacheObjectType rootObject)
 		{
 			var obj = (CacheObject)Activator.CreateInstance(type);
-			obj.owner = rootObject as ICacheManager;
+			obj.owner = this;
 			return obj;
 		}
 
@@ -1134,7 +1139,7 @@ namespace QuateRo.CachedData
 				else if (value is DateTime)
 				{
 					// DateTime is written as Unix time so that ParseProperty can read it back.
-					rawValue = ((DateTime)value).DateTimeToUnixTime().ToString();
+					rawValue = ((DateTime)value).DateTimeToUnixTime().ToString(DataCulture);
 				}
 				else
 				{

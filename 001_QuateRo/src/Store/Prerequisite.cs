@@ -375,7 +375,14 @@ namespace QuateRo.Store
 			try
             {
 				nTotalToRead = response.ContentLength;
-				DispatcherHelpers.DeferredInvoke(Dispatcher, () => DownloadSize = nTotalToRead);
+				// -1 means the server sent no length, so the progress is unknown.
+				if (nTotalToRead < 0)
+				{
+					nTotalToRead = 0;
+					DispatcherHelpers.DeferredInvoke(Dispatcher, () => DownloadProgress = Double.NaN);
+				}
+				else
+					DispatcherHelpers.DeferredInvoke(Dispatcher, () => DownloadSize = nTotalToRead);
             }
             catch
             {

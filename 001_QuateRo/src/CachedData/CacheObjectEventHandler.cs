@@ -1,0 +1,5 @@
+namespace QuateRo.CachedData
+{
+    public delegate void CacheObjectEventHandler<T>(object sender, CacheObjectEventArgs<T> e)
+        where T : CacheObject;
+}
