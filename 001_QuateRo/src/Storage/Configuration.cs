@@ -103,6 +103,8 @@ namespace QuateRo.Storage {
         /// before advancing.
         /// </summary>
         private static IEnumerable<RegistryKey> SubKeys(RegistryKey key) {
+            // A Storage key without a Locations or Volumes subkey has no entries there.
+            if (key == null) { yield break; }
             foreach (var name in key.GetSubKeyNames()) {
                 using (var subKey = key.OpenSubKey(name)) {
                     yield return subKey;

@@ -8,6 +8,8 @@ namespace QuateRo.Storage
 {
     public class Volume : INotifyPropertyChanged
     {
+        private static readonly PropertyChangedEventArgs AvailableSpace_ChangedArgs = new PropertyChangedEventArgs("AvailableSpace");
+
         private ObservableCollection<StorageLocation> locations;
 
         public ReadOnlyObservableCollection<StorageLocation> Locations
@@ -45,6 +47,7 @@ namespace QuateRo.Storage
                     throw new ArgumentOutOfRangeException();
                 }
                 freeSpaceLimit = value;
+                OnPropertyChanged(AvailableSpace_ChangedArgs);
             }
         }
 

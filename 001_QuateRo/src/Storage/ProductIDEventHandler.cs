@@ -1,0 +1,4 @@
+namespace QuateRo.Storage
+{
+    public delegate void ProductIDEventHandler(object sender, ProductIDEventArgs e);
+}
