@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 
-namespace QuateRo.Launcher.UI
+namespace QuateRo.UI
 {
   public class BeamWindow : Window
   {
