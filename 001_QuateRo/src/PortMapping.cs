@@ -180,9 +180,7 @@ public sealed class PortMapping : DispatcherObject
 		private Mapping CreateMapping()
 		{
 				// Lifetime goes to the router in whole seconds: 15 minutes becomes 900.
-				var map = new Mapping(Protocol, Port, Port, (int)lifetime.TotalSeconds);
-				map.Description = Description;
-				return map;
+				return new Mapping(Protocol, Port, Port, (int)lifetime.TotalSeconds, Description);
 		}
 		private void Dispatcher_ShutdownFinished(object sender, EventArgs e)
 		{
@@ -209,12 +207,10 @@ public sealed class PortMapping : DispatcherObject
 		{
 				VerifyAccess();
 				NatUtility.DeviceFound += map.NatUtility_DeviceFound;
-				NatUtility.DeviceLost += map.NatUtility_DeviceLost;
 				// The first mapping on this instance hooks the shared device set and starts
 				// discovery; RemoveMapping undoes it at zero.
 				if (numMappings == 0) {
 						NatUtility.DeviceFound += NatUtility_DeviceFound_S;
-						NatUtility.DeviceLost += NatUtility_DeviceLost_S;
 						NatUtility.StartDiscovery();
 				}
 				numMappings++;
@@ -223,12 +219,10 @@ public sealed class PortMapping : DispatcherObject
 		{
 				VerifyAccess();
 				NatUtility.DeviceFound -= map.NatUtility_DeviceFound;
-				NatUtility.DeviceLost -= map.NatUtility_DeviceLost;
 				numMappings--;
 				if (numMappings == 0) {
 						NatUtility.StopDiscovery();
 						NatUtility.DeviceFound -= NatUtility_DeviceFound_S;
-						NatUtility.DeviceLost -= NatUtility_DeviceLost_S;
 				}
 		}
 		private void NatUtility_DeviceFound(object sender, DeviceEventArgs e)

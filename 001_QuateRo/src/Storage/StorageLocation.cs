@@ -91,14 +91,47 @@ namespace QuateRo.Storage
                 return;
             }
 
-            long size = 0;
             foreach (var marker in markers)
             {
                 long id;
-                if (!long.TryParse(System.IO.Path.GetFileNameWithoutExtension(marker), out id))
-                    continue;
-                products.Add(new ProductID(id));
-                var dataFolder = new DirectoryInfo(System.IO.Path.Combine(Path, string.Format("{0:00000}", id)));
+                if (long.TryParse(System.IO.Path.GetFileNameWithoutExtension(marker), out id))
+                    products.Add(new ProductID(id));
+            }
+            MeasureStoredData();
+        }
+
+        /// <summary>
+        /// The folder that holds a product's data.
+        /// </summary>
+        internal string GetDataPath(ProductID id)
+        {
+            return System.IO.Path.Combine(Path, string.Format("{0:00000}", id.Value));
+        }
+
+        /// <summary>
+        /// Counts a product the product manager has started to store here.
+        /// </summary>
+        internal void AddProduct(ProductID id)
+        {
+            if (!products.Contains(id))
+                products.Add(id);
+        }
+
+        internal void RemoveProduct(ProductID id)
+        {
+            products.Remove(id);
+            MeasureStoredData();
+        }
+
+        /// <summary>
+        /// Sums the sizes of the products' data folders.
+        /// </summary>
+        internal void MeasureStoredData()
+        {
+            long size = 0;
+            foreach (var id in products)
+            {
+                var dataFolder = new DirectoryInfo(GetDataPath(id));
                 if (dataFolder.Exists)
                     size += dataFolder.EnumerateFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);
             }

@@ -55,7 +55,7 @@ namespace QuateRo.Store
 		}
 
 		/// <summary>
-		/// The working folder of the game, relative to its install folder.
+		/// The working folder of the game, relative to its storage location.
 		/// </summary>
 		[LiveMetadata("Cwd", typeof(string))]
 		public string Cwd
@@ -64,21 +64,12 @@ namespace QuateRo.Store
 		}
 
 		/// <summary>
-		/// The program that starts the game, relative to its install folder.
+		/// The ways to start the game; the first is the default.
 		/// </summary>
-		[LiveMetadata("Executable", typeof(string))]
-		public string Executable
+		[LiveMetadata("RunCommands", typeof(RunCommand[]))]
+		public RunCommand[] RunCommands
 		{
-			get { return GetValue("Executable") as string; }
-		}
-
-		/// <summary>
-		/// The command-line arguments the game is started with.
-		/// </summary>
-		[LiveMetadata("Arguments", typeof(string))]
-		public string Arguments
-		{
-			get { return GetValue("Arguments") as string; }
+			get { return GetValue("RunCommands") as RunCommand[] ?? new RunCommand[0]; }
 		}
 
 		[LiveMetadata("Categories", typeof(CategoryID[]))]

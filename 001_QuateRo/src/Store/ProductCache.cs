@@ -189,7 +189,7 @@ namespace QuateRo.Store
             else
                 path = string.Format ("{1}/{0}", id, PublicRoot);
 
-            var targetUri = NetHelpers.GetResourceUri (path, TargetServer.Store);
+            var targetUri = NetHelpers.GetResourceUri (path, isPrivate ? TargetServer.SecureStore : TargetServer.Store);
             var request = new FetchRequest (targetUri,
                                            (s,response) => ParseProductStream (response.GetResponseStream(),
                                                                                      isPrivate));

@@ -70,6 +70,7 @@ namespace QuateRo.Store
 
         private void StartFeatured()
         {
+            FetchFeaturedList();
             FetchSaleData();
         }
 

@@ -1,0 +1,4 @@
+namespace QuateRo.Store
+{
+	public delegate void IncludingProductEventHandler(object sender, IncludingProductEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace QuateRo.Store
+{
+	public delegate void ProductDownloadEventHandler(object sender, ProductDownloadEventArgs e);
+}

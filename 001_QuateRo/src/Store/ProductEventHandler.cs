@@ -1,0 +1,4 @@
+namespace QuateRo.Store
+{
+	public delegate void ProductEventHandler(object sender, ProductEventArgs e);
+}

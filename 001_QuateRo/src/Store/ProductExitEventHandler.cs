@@ -1,0 +1,4 @@
+namespace QuateRo.Store
+{
+	public delegate void ProductExitEventHandler(object sender, ProductShutdownEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace QuateRo.Store
+{
+	public delegate void ProductLaunchEventHandler(object sender, ProductLaunchEventArgs e);
+}

@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using QuateRo.Storage;
+using QuateRo.Store;
+
+namespace QuateRo.Tests
+{
+	/// <summary>
+	/// Torrents, profiles and install folders for the product manager's tests.
+	/// </summary>
+	internal static class StoreFixtures
+	{
+		/// <summary>
+		/// A bencoded multi-file torrent whose url-list names the seed.
+		/// </summary>
+		public static byte[] MakeTorrent(string name, string seed, params Tuple<string, int>[] files)
+		{
+			var info = "d5:filesl" + string.Concat(files.Select(f => "d6:lengthi" + f.Item2 + "e4:pathl" + string.Concat(f.Item1.Split('/').Select(Str)) + "ee")) +
+				"e4:name" + Str(name) + "12:piece lengthi16384e6:pieces0:e";
+			return Encoding.UTF8.GetBytes("d4:info" + info + "8:url-list" + Str(seed) + "e");
+		}
+
+		private static string Str(string text)
+		{
+			return Encoding.UTF8.GetByteCount(text) + ":" + text;
+		}
+
+		public static Profile MakeProfile(string webSeed, params int[] licensedProducts)
+		{
+			var xml = "<Profile id=\"Ab12Cd34Ef56Gh78\"><Name>Ann</Name><LicensedProducts>" +
+				string.Concat(licensedProducts.Select(id => "<Product id=\"" + id + "\"><EncKey>AQID</EncKey></Product>")) +
+				"</LicensedProducts><WebSeeds><Seed>" + webSeed + "</Seed></WebSeeds></Profile>";
+			return Profile.Deserialize(new MemoryStream(Encoding.UTF8.GetBytes(xml)), "ann@example.org");
+		}
+
+		/// <summary>
+		/// This machine has no drive letters, so the folder's volume is added to the manager the
+		/// way StorageManager.GetOrCreateVolume adds one once it has found the drive.
+		/// </summary>
+		public static StorageLocation AddLocation(StorageManager manager, string path)
+		{
+			Directory.CreateDirectory(path);
+			var volumes = (ObservableCollection<Volume>)typeof(StorageManager).GetField("volumes", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
+			var volume = new Volume(manager, "X", new DriveInfo("/"));
+			volumes.Add(volume);
+			return volume.GetOrCreateStorageLocation(path);
+		}
+
+		/// <summary>
+		/// Installed data as a finished transfer leaves it.
+		/// </summary>
+		public static void PutInstalledData(string locationPath, int id)
+		{
+			Directory.CreateDirectory(Path.Combine(locationPath, string.Format("{0:00000}", id)));
+			File.WriteAllText(Path.Combine(locationPath, id + ".beam"), "d4:infod4:name1:x6:lengthi0eee");
+			File.WriteAllText(Path.Combine(locationPath, id + ".status"), "complete");
+		}
+	}
+}
