@@ -65,7 +65,7 @@ namespace QuateRo.Tests
 		{
 			const string script = "pwd > launched.txt\nexit 3\n";
 			var data = new string('x', 200000);
-			using (var server = new LocalHttpServer((n, r) => Tuple.Create(200, r.Url.AbsolutePath.EndsWith("run.sh") ? script : data)))
+			using (var server = new LocalHttpServer((n, r) => Tuple.Create(200, r.EndsWith("run.sh") ? script : data)))
 			{
 				var games = Path.Combine(folder, "Games");
 				var manager = new ProductManager(StoreFixtures.MakeProfile(new Uri(server.BaseUri, "seed/").ToString(), 13), folder);

@@ -1,6 +1,8 @@
 using System;
 using System.Net;
+using System.IO;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Windows.Threading;
 
@@ -26,28 +28,22 @@ namespace QuateRo.Tests
 	}
 
 	/// <summary>
-	/// An HTTP server on 127.0.0.1 that answers each request with the handler's status and body.
+	/// An HTTP server on 127.0.0.1 that answers each request with the handler's status and body,
+	/// given the request's path and query. It also answers requests sent to it as a proxy.
 	/// </summary>
 	internal sealed class LocalHttpServer : IDisposable
 	{
-		private readonly HttpListener listener = new HttpListener();
-		private readonly Func<int, HttpListenerRequest, Tuple<int, string>> handler;
+		private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+		private readonly Func<int, string, Tuple<int, string>> handler;
 		private int requestCount;
 
-		public LocalHttpServer(Func<int, HttpListenerRequest, Tuple<int, string>> handler)
+		public LocalHttpServer(Func<int, string, Tuple<int, string>> handler)
 		{
 			this.handler = handler;
-			var probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
-			BaseUri = new Uri("http://127.0.0.1:" + Port + "/");
-			listener.Prefixes.Add(BaseUri.ToString());
 			listener.Start();
+			BaseUri = new Uri("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/");
 			new Thread(Serve) { IsBackground = true }.Start();
 		}
-
-		public int Port { get; private set; }
 
 		public Uri BaseUri { get; private set; }
 
@@ -55,23 +51,44 @@ namespace QuateRo.Tests
 
 		private void Serve()
 		{
-			while (listener.IsListening)
+			while (true)
 			{
-				HttpListenerContext context;
-				try { context = listener.GetContext(); }
+				TcpClient client;
+				try { client = listener.AcceptTcpClient(); }
 				catch { return; }
-				var reply = handler(Interlocked.Increment(ref requestCount), context.Request);
-				context.Response.StatusCode = reply.Item1;
-				var body = System.Text.Encoding.UTF8.GetBytes(reply.Item2);
-				context.Response.ContentLength64 = body.Length;
-				context.Response.OutputStream.Write(body, 0, body.Length);
-				context.Response.Close();
+				ThreadPool.QueueUserWorkItem(_ => Answer(client));
+			}
+		}
+
+		private void Answer(TcpClient client)
+		{
+			using (client)
+			using (var stream = client.GetStream())
+			{
+				var reader = new StreamReader(stream, Encoding.ASCII);
+				var target = (reader.ReadLine() ?? "").Split(' ')[1];
+				while (!string.IsNullOrEmpty(reader.ReadLine()))
+				{
+				}
+				if (target.StartsWith("http"))
+					target = new Uri(target).PathAndQuery;
+				var reply = handler(Interlocked.Increment(ref requestCount), target);
+				var body = Encoding.UTF8.GetBytes(reply.Item2);
+				var head = Encoding.ASCII.GetBytes("HTTP/1.1 " + reply.Item1 + " Status\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+				try
+				{
+					stream.Write(head, 0, head.Length);
+					stream.Write(body, 0, body.Length);
+				}
+				catch (IOException)
+				{
+				}
 			}
 		}
 
 		public void Dispose()
 		{
-			listener.Close();
+			listener.Stop();
 		}
 	}
 }
