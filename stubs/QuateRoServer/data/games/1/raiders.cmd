@@ -1,0 +1,3 @@
+@echo off
+echo Star Raiders is running.
+pause

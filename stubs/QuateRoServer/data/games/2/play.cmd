@@ -1,0 +1,3 @@
+@echo off
+echo Demo Quest is running.
+pause

@@ -1,0 +1,3 @@
+@echo off
+echo Puzzle Box is running.
+pause

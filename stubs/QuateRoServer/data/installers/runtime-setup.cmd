@@ -1,0 +1,2 @@
+@echo off
+reg add HKCU\Software\QuateRoStandIn\Runtime /f
