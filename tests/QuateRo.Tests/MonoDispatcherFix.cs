@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection.Emit;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Threading;
@@ -14,8 +16,9 @@ namespace QuateRo.Tests
 	/// are redone here on top of the parts Mono does implement (CheckAccess and
 	/// BeginInvoke(priority, delegate)), so the product's dispatcher code runs as it does on .NET.
 	/// Mono's DispatcherObject also finds its dispatcher only if its thread already has one, where
-	/// .NET's makes it. Test classes that use the product's dispatcher objects call
-	/// <see cref="Ensure"/> first.
+	/// .NET's makes it. And the test host has no entry assembly there, so the test assembly stands
+	/// for the program. Test classes that use the product's dispatcher objects or the program's
+	/// files call <see cref="Ensure"/> first.
 	/// </summary>
 	internal static class MonoDispatcherFix
 	{
@@ -35,12 +38,26 @@ namespace QuateRo.Tests
 			var harmony = new Harmony("QuateRo.Tests.MonoDispatcherFix");
 			harmony.Patch(AccessTools.Method(typeof(DispatcherObject), "VerifyAccess"),
 				prefix: new HarmonyMethod(typeof(MonoDispatcherFix), "VerifyAccess"));
+			if (Assembly.GetEntryAssembly() == null)
+				harmony.Patch(AccessTools.Method(typeof(Assembly), "GetEntryAssembly"),
+					transpiler: new HarmonyMethod(typeof(MonoDispatcherFix), "GetEntryAssembly"));
 			foreach (var method in typeof(Dispatcher).GetMethods(BindingFlags.Public | BindingFlags.Instance))
 			{
 				var parameters = method.GetParameters();
 				if (method.Name == "Invoke" || (method.Name == "BeginInvoke" && parameters[0].ParameterType == typeof(Delegate)))
 harmony.Patch(method, prefix: new HarmonyMethod(typeof(MonoDispatcherFix), "Invoke"));
 			}
+		}
+
+		private static IEnumerable<CodeInstruction> GetEntryAssembly(IEnumerable<CodeInstruction> instructions)
+		{
+			yield return new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(MonoDispatcherFix), "TestAssembly"));
+			yield return new CodeInstruction(OpCodes.Ret);
+		}
+
+		private static Assembly TestAssembly()
+		{
+			return typeof(MonoDispatcherFix).Assembly;
 		}
 
 		private static bool VerifyAccess(DispatcherObject __instance)

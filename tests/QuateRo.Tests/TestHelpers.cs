@@ -34,10 +34,21 @@ namespace QuateRo.Tests
 	internal sealed class LocalHttpServer : IDisposable
 	{
 		private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-		private readonly Func<int, string, Tuple<int, string>> handler;
+		private readonly Func<int, string, Tuple<int, string, byte[]>> handler;
 		private int requestCount;
 
+		/// <summary>
+		/// Answers with the handler's status and text.
+		/// </summary>
 		public LocalHttpServer(Func<int, string, Tuple<int, string>> handler)
+			: this((n, path) => { var reply = handler(n, path); return Tuple.Create(reply.Item1, "text/plain", Encoding.UTF8.GetBytes(reply.Item2)); })
+		{
+		}
+
+		/// <summary>
+		/// Answers with the handler's status, content type and body.
+		/// </summary>
+		public LocalHttpServer(Func<int, string, Tuple<int, string, byte[]>> handler)
 		{
 			this.handler = handler;
 			listener.Start();
@@ -73,8 +84,9 @@ namespace QuateRo.Tests
 				if (target.StartsWith("http"))
 					target = new Uri(target).PathAndQuery;
 				var reply = handler(Interlocked.Increment(ref requestCount), target);
-				var body = Encoding.UTF8.GetBytes(reply.Item2);
-				var head = Encoding.ASCII.GetBytes("HTTP/1.1 " + reply.Item1 + " Status\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+				var body = reply.Item3;
+				var head = Encoding.ASCII.GetBytes("HTTP/1.1 " + reply.Item1 + " Status\r\nContent-Type: " + reply.Item2 +
+					"\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
 				try
 				{
 					stream.Write(head, 0, head.Length);

@@ -271,7 +271,7 @@ namespace QuateRo.ProductLauncher
 			LaunchableStatus launchable = product.Status as LaunchableStatus;
 			if ((launchable != null) && (launchable.CanUpgrade))
 			{
-				string message = (string)window.FindResource("S_PLAUNCH_ApplyUpdatePrompt");
+				string message = (string)window.TryFindResource("S_PLAUNCH_ApplyUpdatePrompt");
 				if (message == null)
 					message = "This will update to the latest version. Any files added or changed in the game's installation folder will be deleted. Do you wish to continue?";
 				if (MessageBox.Show(window, message, window.Title, MessageBoxButton.YesNo, MessageBoxImage.Exclamation) != MessageBoxResult.Yes)
@@ -485,7 +485,7 @@ namespace QuateRo.ProductLauncher
 			if (!(product.Status is TransferStatus || product.Status is LaunchableStatus || product.Status is PreloadedStatus))
 				return;
 
-			string message = (string)window.FindResource("S_PLAUNCH_RepairDataPrompt");
+			string message = (string)window.TryFindResource("S_PLAUNCH_RepairDataPrompt");
 			if (message == null)
 				message = "This will check your install for damaged files and update it to the latest version. Any intentional modifications to files in the game's installation folder will be lost. Do you wish to continue?";
 			if (MessageBox.Show(window, message, window.Title, MessageBoxButton.YesNo, MessageBoxImage.Exclamation) != MessageBoxResult.Yes)
@@ -658,12 +658,12 @@ namespace QuateRo.ProductLauncher
 		/// </summary>
 		private void ShowInsufficientDiskSpaceError(Product product)
 		{
-			string message = (string)FindResource("S_PLAUNCH_NoSpaceToInstall");
+			string message = (string)TryFindResource("S_PLAUNCH_NoSpaceToInstall");
 			if (message == null)
 				message = "You don't have enough free disk space to install {1}. (At least {0} of free space is required.)";
-			IValueConverter converter = (IValueConverter)this.FindResource("S_PLAUNCH_FileSizeFormatter");
+			IValueConverter converter = (IValueConverter)this.TryFindResource("S_PLAUNCH_FileSizeFormatter");
 			if (converter == null)
-				converter = (IValueConverter)this.FindResource("Shared_FileSizeConverter");
+				converter = (IValueConverter)this.TryFindResource("Shared_FileSizeConverter");
 			string fileSizeString;
 			if (converter != null)
 				fileSizeString = (string)converter.Convert(product.BeamSize, typeof(string), null, System.Globalization.CultureInfo.CurrentCulture);
