@@ -8,6 +8,7 @@ using Xunit;
 
 namespace QuateRo.Tests
 {
+	[Collection("Default web proxy")]
 	public class StoreFrontTests : IDisposable
 	{
 		private readonly string folder = Path.Combine(Path.GetTempPath(), "QuateRoTests-" + Guid.NewGuid().ToString("N"));

@@ -7,6 +7,7 @@ using Xunit;
 
 namespace QuateRo.Tests
 {
+	[Collection("Default web proxy")]
 	public class UpdaterTests : IDisposable
 	{
 		private readonly string folder = Path.Combine(Path.GetTempPath(), "QuateRoTests-" + Guid.NewGuid().ToString("N"));
