@@ -1,9 +1,11 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
 
 /// <summary>
 /// The Win32 declarations the library and the launcher use: window procedures and messages,
-/// hit-testing, the DWM glass frame, the notification area, the taskbar and icons.
+/// hit-testing, the DWM glass frame, the notification area, the taskbar, icons and the DirectX
+/// diagnostics.
 /// </summary>
 public static class Native
 {
@@ -429,5 +431,62 @@ public static class Native
 
 	[DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
 	public static extern IntPtr LoadImage(IntPtr instance, string name, int type, int width, int height, int load);
+	#endregion
+
+	#region DirectX diagnostics (dxdiagn)
+
+	[ComImport, Guid("A65B8071-3BFE-4213-9A5B-491DA4461CA7")]
+	public class DxDiagProvider
+	{
+	}
+
+	[ComImport, Guid("9C6B4CB0-23F8-49CC-A3ED-45A55000A6D2"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+	public interface IDxDiagProvider
+	{
+		void Initialize(ref DxDiagInitParams initParams);
+
+		IDxDiagContainer GetRootContainer();
+	}
+
+	[ComImport, Guid("7D0F462F-4064-4862-BC7F-933E5058C10F"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+	public interface IDxDiagContainer
+	{
+		int GetNumberOfChildContainers();
+
+		void EnumChildContainerNames(int index, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder name, int nameLength);
+
+		IDxDiagContainer GetChildContainer([MarshalAs(UnmanagedType.LPWStr)] string name);
+
+		int GetNumberOfProps();
+
+		void EnumPropNames(int index, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder name, int nameLength);
+
+		object GetProp([MarshalAs(UnmanagedType.LPWStr)] string name);
+	}
+
+	/// <summary>
+	/// DXDIAG_INIT_PARAMS.
+	/// </summary>
+	[StructLayout(LayoutKind.Sequential)]
+	public struct DxDiagInitParams
+	{
+		public int dwSize;
+		public uint dwDxDiagHeaderVersion;
+		public bool bAllowWHQLChecks;
+		public IntPtr pReserved;
+
+		/// <summary>
+		/// DXDIAG_DX9_SDK_VERSION is the header version.
+		/// </summary>
+		public static DxDiagInitParams InitNew(bool allowWhqlChecks)
+		{
+			return new DxDiagInitParams
+			{
+				dwSize = Marshal.SizeOf(typeof(DxDiagInitParams)),
+				dwDxDiagHeaderVersion = 111,
+				bAllowWHQLChecks = allowWhqlChecks,
+			};
+		}
+	}
 	#endregion
 }

@@ -367,7 +367,7 @@ namespace QuateRo.SystemInfo
         this.KeysAndValuesNeeded();
         for (int i = 0; i < Count; i++)
         {
-          array[i] = InternalMap[KeyList[i]];
+          array[arrayIndex + i] = InternalMap[KeyList[i]];
         }
       }
 

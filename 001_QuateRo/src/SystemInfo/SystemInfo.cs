@@ -67,7 +67,9 @@ namespace QuateRo.SystemInfo
           throw new ArgumentNullException("profile");
 
         this.Token = profile.Token;
-        this.MachineId = profile.ServerQueue.PublishParameters.MachineId;
+        // An offline profile has no queue, and so no server-given machine id: this machine's own
+        // id is the one it sent at sign-in.
+        this.MachineId = profile.ServerQueue != null ? profile.ServerQueue.PublishParameters.MachineId : RegistryHelpers.MachineId;
       }
     }
 

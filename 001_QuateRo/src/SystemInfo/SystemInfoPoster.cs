@@ -46,7 +46,7 @@ namespace QuateRo.SystemInfo
                 if (param.Type == PostDataParamType.File)
                 {
                     PostDataFileParam paramfile = (PostDataFileParam)param;
-                    parameterbuilder.AppendLine(String.Format("Content-Disposition: file; name=\"{0}\"; filename=\"{1}\"", paramfile.Name, paramfile.FileName));
+                    parameterbuilder.AppendLine(String.Format("Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"", paramfile.Name, paramfile.FileName));
                     parameterbuilder.AppendLine("Content-Type: application/xml");
                     parameterbuilder.AppendLine();
 
@@ -55,6 +55,9 @@ namespace QuateRo.SystemInfo
                     // counts each file again.
                     files.Add(paramfile);
                     parameterbuilder = new StringBuilder();
+                    // The file's content is followed by a line break, so the next delimiter
+                    // starts a line.
+                    parameterbuilder.AppendLine();
                 }
                 else
                 {
