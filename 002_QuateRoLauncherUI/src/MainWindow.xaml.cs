@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using QuateRo.Launcher.Tasks;
 using QuateRo.Launcher.UI.Dialogs;
 using QuateRo.Launcher.UI.Overlays;
 using QuateRo.Launcher.UI.Views;
@@ -855,6 +856,12 @@ namespace QuateRo.Launcher.UI {
 				prereqsOverlay.CanClose = false;
 				prereqsOverlay.BeginInstallUi();
 				ProductManager.InstallPrerequisites(needsInstall);
+				// An installer that needs a restart asks the user, and the machine restarts on
+				// consent.
+				if (needsInstall.Any(prereq => prereq.RequiresReboot) && OpenConfirmRebootDialog()) {
+					Process.Start(new ProcessStartInfo("shutdown.exe", "/r /t 0") { UseShellExecute = false, CreateNoWindow = true });
+					return false;
+				}
 			}
 			prereqsOverlay.CanClose = true;
 

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using QuateRo.BuildLog;
+using static QuateRo.BuildLog;
 
 namespace QuateRo.Launcher.UI.Overlays
 {

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using QuateRo.Launcher.Tasks;
 using QuateRo.Store;
 using Strings = QuateRo.Launcher.Properties.UiStrings;
 

@@ -1,4 +1,4 @@
-using QuateRo.Store.ProductManager;
+using static QuateRo.Store.ProductManager;
 
 namespace QuateRo.Launcher.UI.Overlays
 {

@@ -21,6 +21,12 @@ namespace QuateRo.Launcher.UI.Views {
         #endregion
 
         #region Protected Methods
+        protected override void OnProductManagerChanged(DependencyPropertyChangedEventArgs e) {
+            base.OnProductManagerChanged(e);
+            var manager = e.NewValue as StoreProductManager;
+            ShowProducts(manager != null ? manager.TopTen : null);
+        }
+
         protected override IComparer<Product> GenerateSortComparer() {
             return ByTopTenIndex;
         }

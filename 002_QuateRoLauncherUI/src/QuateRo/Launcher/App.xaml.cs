@@ -810,7 +810,7 @@ namespace QuateRo.Launcher
                     configuration = new Configuration();
                 
                 string appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                string ourAppDataPath = Path.Combine(appData, @"QuateRo/Player");
+                string ourAppDataPath = Path.Combine(appData, @"QuateRo\Player");
                 string gamesPath = Path.Combine(ourAppDataPath, "Games");
                 Directory.CreateDirectory(gamesPath);
                 // Compared case-insensitively so the same folder is not listed twice with

@@ -372,8 +372,14 @@ namespace QuateRo.Launcher
 
 			if (failed)
 			{
-				// We were presumably disconnected from the queue, so we need a new connection.
+				// We were presumably disconnected from the queue, so we need a new connection:
+				// the dead one is dropped, and the listener and sender start again on the next.
 				// Use a DeferredInvoke in case we're failing repeatedly very quickly.
+				if (mqListener.IsRunning)
+					mqListener.Stop();
+				if (mqSender.IsRunning)
+					mqSender.Stop();
+				Helpers.DisposeAndClearIgnoreExceptions(ref mqConn);
 				DispatcherHelpers.DeferredInvoke(Dispatcher, NetHelpers.RequestTimeout,
 				                                 delegate { InitMessaging(connectParams); });
 			}
