@@ -697,6 +697,11 @@ namespace QuateRo.Launcher.UI {
 					if (Products.TryGetValue(id, out p))
 						expList.Add(p);
 				}
+				// None of the expansions is in the catalogue: nothing to ask about.
+				if (expList.Count == 0) {
+					status.Install(loc);
+					return;
+				}
 				// A true result from the expansion dialog installs the base game; any other
 				// result, including the dialog already being open, shows the first expansion found
 				// instead and installs nothing.

@@ -51,11 +51,11 @@ namespace QuateRo.Launcher.UI.Views {
         }
 
         /// <summary>
-        /// Case-insensitive substring test. An empty toMatch matches any text, and a null text
-        /// throws.
+        /// Case-insensitive substring test. An empty toMatch matches any text; a null text (a
+        /// product whose metadata hasn't loaded yet) matches nothing.
         /// </summary>
         private bool HasMatch(string text, string toMatch) {
-            return text.IndexOf(toMatch, StringComparison.InvariantCultureIgnoreCase) != -1;
+            return text != null && text.IndexOf(toMatch, StringComparison.InvariantCultureIgnoreCase) != -1;
         }
 
         private void ClearSearchResults() {
