@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection.Emit;
 using System.Reflection;
 using System.Threading;
+using System.Windows;
 using System.Windows.Threading;
 using HarmonyLib;
 
@@ -41,6 +42,8 @@ namespace QuateRo.Tests
 			if (Assembly.GetEntryAssembly() == null)
 				harmony.Patch(AccessTools.Method(typeof(Assembly), "GetEntryAssembly"),
 					transpiler: new HarmonyMethod(typeof(MonoDispatcherFix), "GetEntryAssembly"));
+			harmony.Patch(AccessTools.Method(typeof(DependencyObject), "SetValue", new[] { typeof(DependencyProperty), typeof(object) }),
+				transpiler: new HarmonyMethod(typeof(MonoDispatcherFix), "SetValue"));
 			foreach (var method in typeof(Dispatcher).GetMethods(BindingFlags.Public | BindingFlags.Instance))
 			{
 				var parameters = method.GetParameters();
@@ -53,6 +56,27 @@ harmony.Patch(method, prefix: new HarmonyMethod(typeof(MonoDispatcherFix), "Invo
 		{
 			yield return new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(MonoDispatcherFix), "TestAssembly"));
 			yield return new CodeInstruction(OpCodes.Ret);
+		}
+
+		/// <summary>
+		/// Mono's DependencyObject.SetValue refuses null for every property; .NET takes it for
+		/// reference types.
+		/// </summary>
+		private static IEnumerable<CodeInstruction> SetValue(IEnumerable<CodeInstruction> instructions)
+		{
+			foreach (var instruction in instructions)
+			{
+				var method = instruction.operand as MethodInfo;
+				if (method != null && method.Name == "IsValidType")
+					yield return new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(MonoDispatcherFix), "IsValidValue"));
+				else
+					yield return instruction;
+			}
+		}
+
+		private static bool IsValidValue(DependencyProperty property, object value)
+		{
+			return value == null ? !property.PropertyType.IsValueType : property.PropertyType.IsInstanceOfType(value);
 		}
 
 		private static Assembly TestAssembly()

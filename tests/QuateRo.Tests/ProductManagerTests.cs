@@ -103,8 +103,25 @@ namespace QuateRo.Tests
 
 				Assert.False(manager.LaunchProduct(MakeProduct(99)));
 
-				ProductManager.DeleteProductData(location, product.ID);
-				manager.HandleUninstalled(product, location);
+				// Uninstalling is refused while the game runs.
+				var wait = new RunCommand();
+				wait.SetValue("Executable", "/bin/sh");
+				wait.SetValue("Arguments", "-c \"sleep 1\"");
+				shutdown = null;
+				manager.LaunchProduct(product, wait);
+				Exception refused = null;
+				var uninstaller = manager.CreateUninstaller(product);
+				uninstaller.TaskFailed += (s, e) => refused = (Exception)e.Status;
+				uninstaller.BeginUninstalling();
+				Assert.True(Pump.Until(() => refused != null));
+				Assert.IsType<ProductIsRunningException>(refused);
+				Assert.True(Pump.Until(() => shutdown != null));
+
+				bool uninstalled = false;
+				uninstaller = manager.CreateUninstaller(product);
+				uninstaller.TaskSucceeded += (s, e) => uninstalled = true;
+				uninstaller.BeginUninstalling();
+				Assert.True(Pump.Until(() => uninstalled));
 				Assert.IsType<InstallableStatus>(product.Status);
 				Assert.False(Directory.Exists(cwd));
 				Assert.Null(manager.GetProductLocation(product.ID));

@@ -78,9 +78,15 @@ namespace QuateRo.Tests
 			{
 				var reader = new StreamReader(stream, Encoding.ASCII);
 				var target = (reader.ReadLine() ?? "").Split(' ')[1];
-				while (!string.IsNullOrEmpty(reader.ReadLine()))
+				int contentLength = 0;
+				string header;
+				while (!string.IsNullOrEmpty(header = reader.ReadLine()))
 				{
+					if (header.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+						contentLength = int.Parse(header.Substring("Content-Length:".Length).Trim());
 				}
+				// The body is read, so the client isn't cut off while it still sends.
+				reader.Read(new char[contentLength], 0, contentLength);
 				if (target.StartsWith("http"))
 					target = new Uri(target).PathAndQuery;
 				var reply = handler(Interlocked.Increment(ref requestCount), target);

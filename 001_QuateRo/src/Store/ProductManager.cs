@@ -596,7 +596,7 @@ namespace QuateRo.Store
 			}
 		}
 
-		internal static void DeleteProductData(StorageLocation location, ProductID id)
+		private static void DeleteProductData(StorageLocation location, ProductID id)
 		{
 			var data = location.GetDataPath(id);
 			if (Directory.Exists(data))
@@ -605,7 +605,7 @@ namespace QuateRo.Store
 			File.Delete(GetBeamPath(location, id));
 		}
 
-		internal void HandleUninstalled(Product product, StorageLocation location)
+		private void HandleUninstalled(Product product, StorageLocation location)
 		{
 			Trace.Info(Trace.Install, "Uninstalled {0} ({1}).", product.Name, product.ID);
 			location.RemoveProduct(product.ID);
