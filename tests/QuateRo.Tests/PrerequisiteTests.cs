@@ -74,6 +74,9 @@ namespace QuateRo.Tests
 			{
 				var good = Parse(new Uri(server.BaseUri, "files/good.exe").ToString(), Md5Hex(installer), "");
 				good.InitDownloadPath(folder);
+				// InitDownloadPath checks any earlier download in the background; Download waits
+				// for it here, since on this system that check could delete a file being written.
+				Pump.Until(() => false, 500);
 				good.Download();
 				Assert.True(Pump.Until(() => good.IsInstallerDownloaded));
 				Assert.Equal(installer, File.ReadAllText(good.GetFilePath()));
@@ -81,6 +84,7 @@ namespace QuateRo.Tests
 
 				var bad = Parse(new Uri(server.BaseUri, "files/bad.exe").ToString(), Md5Hex("something else"), "");
 				bad.InitDownloadPath(folder);
+				Pump.Until(() => false, 500);
 				long maxBytes = 0;
 				bad.PropertyChanged += (s, e) => { if (e.PropertyName == "BytesDownloaded") maxBytes = Math.Max(maxBytes, bad.BytesDownloaded); };
 				bad.Download();
