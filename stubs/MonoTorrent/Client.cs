@@ -125,6 +125,7 @@ namespace MonoTorrent.Client
 		private readonly object stateLock = new object();
 		private Thread worker;
 		private volatile bool stopRequested;
+		private volatile HttpWebRequest currentRequest;
 		private long bytesHave;
 
 		public TorrentManager(Torrent torrent, string savePath, TorrentSettings settings)
@@ -215,6 +216,10 @@ namespace MonoTorrent.Client
 			if (running != null)
 			{
 				SetState(TorrentState.Stopping);
+				// A request still waiting for the seed is cut short.
+				var request = currentRequest;
+				if (request != null)
+					request.Abort();
 				running.Join();
 			}
 			Monitor.DownloadSpeed = 0;
@@ -281,6 +286,9 @@ namespace MonoTorrent.Client
 						var request = (HttpWebRequest)WebRequest.Create(GetSeedUrl(seed, file));
 						if (stream.Length > 0)
 							request.AddRange(stream.Length);
+						currentRequest = request;
+						if (stopRequested)
+							return true;
 						using (var response = (HttpWebResponse)request.GetResponse())
 						using (var body = response.GetResponseStream())
 						{

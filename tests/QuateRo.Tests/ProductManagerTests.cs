@@ -146,9 +146,8 @@ namespace QuateRo.Tests
 				Assert.True(manager.HasAnyRunningTorrents);
 
 				((DownloadingStatus)product.Status).PauseDownload();
-				Assert.True(Pump.Until(() => product.Status is StoppingDownloadStatus));
-				gate.Set();
 				Assert.True(Pump.Until(() => product.Status is DownloadPausedStatus));
+				gate.Set();
 				Assert.False(manager.HasAnyRunningTorrents);
 				Assert.Equal("paused", File.ReadAllText(Path.Combine(games, "13.status")));
 			}
