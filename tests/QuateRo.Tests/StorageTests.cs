@@ -1,8 +1,6 @@
 using System;
-using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Microsoft.Win32;
 using QuateRo.Storage;
 using QuateRo.Store;
@@ -96,14 +94,9 @@ namespace QuateRo.Tests
 		[Fact]
 		public void RunTimeStorageKnowsProductsAndPicksWhereToInstall()
 		{
-			// This machine has no drive letters, so volumes are added to the manager the way
-			// GetOrCreateVolume adds them once it has found the drive.
 			var manager = new StorageManager();
-			var volumes = (ObservableCollection<Volume>)typeof(StorageManager).GetField("volumes", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
-			var full = new Volume(manager, "X", new DriveInfo("/"));
-			var roomy = new Volume(manager, "Y", new DriveInfo("/"));
-			volumes.Add(full);
-			volumes.Add(roomy);
+			var full = StoreFixtures.AddVolume(manager, "X");
+			var roomy = StoreFixtures.AddVolume(manager, "Y");
 			var freeBefore = manager.FreeStorageSpace;
 			full.FreeSpaceLimit = long.MaxValue / 2;
 			Assert.True(manager.FreeStorageSpace < freeBefore);

@@ -39,16 +39,24 @@ namespace QuateRo.Tests
 		}
 
 		/// <summary>
-		/// This machine has no drive letters, so the folder's volume is added to the manager the
-		/// way StorageManager.GetOrCreateVolume adds one once it has found the drive.
+		/// This machine has no drive letters, so a volume (on /) is added to the manager the way
+		/// StorageManager.GetOrCreateVolume adds one once it has found the drive.
+		/// </summary>
+		public static Volume AddVolume(StorageManager manager, string name)
+		{
+			var volumes = (ObservableCollection<Volume>)typeof(StorageManager).GetField("volumes", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
+			var volume = new Volume(manager, name, new DriveInfo("/"));
+			volumes.Add(volume);
+			return volume;
+		}
+
+		/// <summary>
+		/// An install folder on a volume of its own.
 		/// </summary>
 		public static StorageLocation AddLocation(StorageManager manager, string path)
 		{
 			Directory.CreateDirectory(path);
-			var volumes = (ObservableCollection<Volume>)typeof(StorageManager).GetField("volumes", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
-			var volume = new Volume(manager, "X", new DriveInfo("/"));
-			volumes.Add(volume);
-			return volume.GetOrCreateStorageLocation(path);
+			return AddVolume(manager, "X").GetOrCreateStorageLocation(path);
 		}
 
 		/// <summary>
