@@ -350,12 +350,19 @@ namespace QuateRo.Store
 			CloseTransfer(product.ID);
 			Directory.CreateDirectory(location.GetDataPath(product.ID));
 			File.WriteAllBytes(GetBeamPath(location, product.ID), beam.Bits);
+			location.AddProduct(product.ID);
+			BeginDownload(product, location);
+		}
+
+		/// <summary>
+		/// Downloads the product's torrent in the location (what is there already is checked).
+		/// </summary>
+		private void BeginDownload(Product product, StorageLocation location)
+		{
 			WriteTransferState(location, product.ID, StateDownloading);
 			var transfer = CreateTransfer(product, location);
-			location.AddProduct(product.ID);
-			if (transfer == null)
-				return;
-			transfer.StartDownload();
+			if (transfer != null)
+				transfer.StartDownload();
 			ComputeProductStatus(product);
 		}
 
@@ -454,11 +461,7 @@ namespace QuateRo.Store
 			if (location == null)
 				return;
 			CloseTransfer(product.ID);
-			WriteTransferState(location, product.ID, StateDownloading);
-			var transfer = CreateTransfer(product, location);
-			if (transfer != null)
-				transfer.StartDownload();
-			ComputeProductStatus(product);
+			BeginDownload(product, location);
 		}
 		#endregion
 
