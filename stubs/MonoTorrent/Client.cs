@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
 using System.Threading;
 using MonoTorrent.Common;
 
@@ -127,6 +128,8 @@ namespace MonoTorrent.Client
 		private volatile bool stopRequested;
 		private volatile HttpWebRequest currentRequest;
 		private long bytesHave;
+		private DateTime second = DateTime.UtcNow;
+		private long bytesThisSecond;
 
 		public TorrentManager(Torrent torrent, string savePath, TorrentSettings settings)
 		{
@@ -180,7 +183,7 @@ namespace MonoTorrent.Client
 		}
 
 		/// <summary>
-		/// Checks what is on disk, then fetches the rest.
+		/// Checks the pieces on disk, then fetches the bad and missing ones.
 		/// </summary>
 		public void Start()
 		{
@@ -244,22 +247,33 @@ namespace MonoTorrent.Client
 		private void Transfer()
 		{
 			SetState(TorrentState.Hashing);
-			long have = 0;
 			foreach (var file in Torrent.Files)
 			{
-				var info = new FileInfo(GetLocalPath(file));
-				if (info.Exists && info.Length > file.Length)
-					using (var stream = info.Open(FileMode.Open))
+				var path = GetLocalPath(file);
+				Directory.CreateDirectory(Path.GetDirectoryName(path));
+				using (var stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write))
+					if (stream.Length > file.Length)
 						stream.SetLength(file.Length);
-				have += info.Exists ? Math.Min(info.Length, file.Length) : 0;
+			}
+			var missing = new List<int>();
+			long have = 0;
+			for (int piece = 0; piece < Torrent.PieceHashes.Length && !stopRequested; piece++)
+			{
+				var data = ReadPiece(piece);
+				if (data != null && IsGood(piece, data))
+					have += data.Length;
+				else
+					missing.Add(piece);
 			}
 			Interlocked.Exchange(ref bytesHave, have);
+			if (stopRequested)
+				return;
 
-			if (!Complete)
+			if (missing.Count > 0)
 				SetState(TorrentState.Downloading);
-			foreach (var file in Torrent.Files)
+			foreach (var piece in missing)
 			{
-				while (!stopRequested && !FetchFile(file))
+				while (!stopRequested && !FetchPiece(piece))
 					Thread.Sleep(RetryDelay);
 				if (stopRequested)
 					return;
@@ -269,69 +283,134 @@ namespace MonoTorrent.Client
 		}
 
 		/// <summary>
-		/// True when the file is whole or the transfer is stopping.
+		/// The parts of the files that a piece covers: each file with the offset and length in it.
 		/// </summary>
-		private bool FetchFile(TorrentFile file)
+		private List<Tuple<TorrentFile, long, int>> GetPieceParts(int piece)
 		{
-			var path = GetLocalPath(file);
-			Directory.CreateDirectory(Path.GetDirectoryName(path));
+			var parts = new List<Tuple<TorrentFile, long, int>>();
+			long start = piece * Torrent.PieceLength, end = Math.Min(start + Torrent.PieceLength, Torrent.Size), fileStart = 0;
+			foreach (var file in Torrent.Files)
+			{
+				long from = Math.Max(start, fileStart), to = Math.Min(end, fileStart + file.Length);
+				if (from < to)
+					parts.Add(Tuple.Create(file, from - fileStart, (int)(to - from)));
+				fileStart += file.Length;
+			}
+			return parts;
+		}
+
+		private bool IsGood(int piece, byte[] data)
+		{
+			using (var sha1 = SHA1.Create())
+				return sha1.ComputeHash(data).SequenceEqual(Torrent.PieceHashes[piece]);
+		}
+
+		/// <summary>
+		/// The piece as it is on disk; null when a file is too short to hold it.
+		/// </summary>
+		private byte[] ReadPiece(int piece)
+		{
+			var parts = GetPieceParts(piece);
+			var data = new byte[parts.Sum(p => p.Item3)];
+			int offset = 0;
+			foreach (var part in parts)
+			{
+				using (var stream = new FileStream(GetLocalPath(part.Item1), FileMode.Open, FileAccess.Read))
+				{
+					stream.Position = part.Item2;
+					if (ReadFully(stream, data, offset, part.Item3) < part.Item3)
+						return null;
+				}
+				offset += part.Item3;
+			}
+			return data;
+		}
+
+		/// <summary>
+		/// Fetches the piece from the first seed that sends it whole and right, and writes it. True
+		/// when it is written or the transfer is stopping.
+		/// </summary>
+		private bool FetchPiece(int piece)
+		{
+			var parts = GetPieceParts(piece);
 			foreach (var seed in Torrent.GetRightHttpSeeds)
 			{
-				try
+				var data = new byte[parts.Sum(p => p.Item3)];
+				int offset = 0;
+				foreach (var part in parts)
 				{
-					using (var stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write))
+					if (!FetchPart(seed, part.Item1, part.Item2, data, offset, part.Item3))
+						break;
+					offset += part.Item3;
+				}
+				if (stopRequested)
+					return true;
+				if (offset < data.Length || !IsGood(piece, data))
+					continue;
+				offset = 0;
+				foreach (var part in parts)
+				{
+					using (var stream = new FileStream(GetLocalPath(part.Item1), FileMode.Open, FileAccess.Write))
 					{
-						if (stream.Length == file.Length)
-							return true;
-						var request = (HttpWebRequest)WebRequest.Create(GetSeedUrl(seed, file));
-						if (stream.Length > 0)
-							request.AddRange(stream.Length);
-						currentRequest = request;
-						if (stopRequested)
-							return true;
-						using (var response = (HttpWebResponse)request.GetResponse())
-						using (var body = response.GetResponseStream())
-						{
-							// A seed that ignores the range sends the whole file again.
-							if (response.StatusCode != HttpStatusCode.PartialContent)
-							{
-								Interlocked.Add(ref bytesHave, -stream.Length);
-								stream.SetLength(0);
-							}
-							stream.Position = stream.Length;
-							Copy(body, stream, file.Length);
-						}
-						if (stream.Length == file.Length || stopRequested)
-							return true;
+						stream.Position = part.Item2;
+						stream.Write(data, offset, part.Item3);
 					}
+					offset += part.Item3;
 				}
-				catch (Exception)
-				{
-					// The next seed is tried; when none answers, the transfer retries later.
-				}
+				Interlocked.Add(ref bytesHave, data.Length);
+				return true;
 			}
 			return false;
 		}
 
-		private void Copy(Stream body, FileStream stream, long length)
+		/// <summary>
+		/// Reads a range of a file from a seed into the buffer; false when the seed doesn't send it.
+		/// </summary>
+		private bool FetchPart(string seed, TorrentFile file, long position, byte[] buffer, int offset, int count)
 		{
-			var buffer = new byte[64 * 1024];
-			var second = DateTime.UtcNow;
-			long bytesThisSecond = 0;
-			int read;
-			while (!stopRequested && stream.Length < length && (read = body.Read(buffer, 0, (int)Math.Min(buffer.Length, length - stream.Length))) > 0)
+			try
 			{
-				stream.Write(buffer, 0, read);
-				Interlocked.Add(ref bytesHave, read);
-				Monitor.DataBytesDownloaded += read;
-				bytesThisSecond += read;
-				var elapsed = DateTime.UtcNow - second;
-				if (elapsed >= TimeSpan.FromSeconds(1))
+				var request = (HttpWebRequest)WebRequest.Create(GetSeedUrl(seed, file));
+				request.AddRange(position, position + count - 1);
+				currentRequest = request;
+				if (stopRequested)
+					return false;
+				using (var response = (HttpWebResponse)request.GetResponse())
+				using (var body = response.GetResponseStream())
 				{
-					Monitor.DownloadSpeed = bytesThisSecond / elapsed.TotalSeconds;
-					second = DateTime.UtcNow;
-					bytesThisSecond = 0;
+					// A seed that ignores the range sends the whole file.
+					if (response.StatusCode != HttpStatusCode.PartialContent)
+						ReadFully(body, new byte[position], 0, (int)position);
+					var read = ReadFully(body, buffer, offset, count);
+					CountDownloaded(read);
+					return read == count;
 				}
+			}
+			catch (Exception)
+			{
+				// The next seed is tried; when none answers, the transfer retries later.
+				return false;
+			}
+		}
+
+		private static int ReadFully(Stream stream, byte[] buffer, int offset, int count)
+		{
+			int total = 0, read;
+			while (total < count && (read = stream.Read(buffer, offset + total, count - total)) > 0)
+				total += read;
+			return total;
+		}
+
+		private void CountDownloaded(int count)
+		{
+			Monitor.DataBytesDownloaded += count;
+			bytesThisSecond += count;
+			var elapsed = DateTime.UtcNow - second;
+			if (elapsed >= TimeSpan.FromSeconds(1))
+			{
+				Monitor.DownloadSpeed = bytesThisSecond / elapsed.TotalSeconds;
+				second = DateTime.UtcNow;
+				bytesThisSecond = 0;
 			}
 		}
 	}

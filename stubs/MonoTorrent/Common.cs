@@ -1,8 +1,8 @@
 // Stand-in for MonoTorrent (not served by the package registry): a plain web-seed downloader
 // with only the members the QuateRo library calls. It reads a standard bencoded torrent and
-// fetches its files over HTTP from the torrent's web seeds (url-list) into the save path,
-// resuming from what is already on disk. It speaks no peer protocol: no peer ever connects, and
-// pieces are not hash-checked.
+// checks what is already in the save path against the torrent's piece hashes, then fetches the
+// pieces that are bad or missing over HTTP from the torrent's web seeds (url-list), with range
+// requests. It speaks no peer protocol: no peer ever connects.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -89,6 +89,16 @@ namespace MonoTorrent.Common
 		}
 
 		/// <summary>
+		/// The bytes of each piece but the last, which holds what is left.
+		/// </summary>
+		internal long PieceLength { get; private set; }
+
+		/// <summary>
+		/// The SHA-1 of each piece of the files' data laid end to end.
+		/// </summary>
+		internal byte[][] PieceHashes { get; private set; }
+
+		/// <summary>
 		/// The web seeds (BEP 19 url-list); more can be added before the download starts.
 		/// </summary>
 		public List<string> GetRightHttpSeeds { get; private set; }
@@ -125,6 +135,12 @@ namespace MonoTorrent.Common
 				torrent.IsSingleFile = true;
 				torrent.Files = new[] { new TorrentFile(torrent.Name, (long)info["length"]) };
 			}
+			object pieceLength, pieces;
+			torrent.PieceLength = info.TryGetValue("piece length", out pieceLength) ? (long)pieceLength : 0;
+			var hashes = info.TryGetValue("pieces", out pieces) ? (byte[])pieces : new byte[0];
+			torrent.PieceHashes = Enumerable.Range(0, hashes.Length / 20).Select(i => hashes.Skip(i * 20).Take(20).ToArray()).ToArray();
+			if (torrent.Size > 0 && (torrent.PieceLength <= 0 || (torrent.Size + torrent.PieceLength - 1) / torrent.PieceLength != torrent.PieceHashes.Length))
+				throw new FormatException("The pieces don't cover the files.");
 
 			object urlList;
 			if (root.TryGetValue("url-list", out urlList))

@@ -68,7 +68,9 @@ namespace QuateRoServer
 			catch (Exception ex)
 			{
 				Console.Error.WriteLine(ex);
-				response.StatusCode = 500;
+				// Not when the reply had begun (a client that hung up mid-download).
+				try { response.StatusCode = 500; }
+				catch (InvalidOperationException) { }
 			}
 			try { response.Close(); }
 			catch (HttpListenerException) { }
@@ -297,7 +299,7 @@ namespace QuateRoServer
 
 		/// <summary>
 		/// A file of a product's data, as the web seed of its torrent: /seed/&lt;id&gt;/&lt;path&gt;,
-		/// from the offset a "bytes=N-" range asks for.
+		/// the part a "bytes=N-[M]" range asks for.
 		/// </summary>
 		private static void ServeSeedFile(HttpListenerRequest request, HttpListenerResponse response, string path)
 		{
@@ -309,14 +311,16 @@ namespace QuateRoServer
 				return;
 			}
 			var bytes = File.ReadAllBytes(file);
-			long from = 0;
 			var range = request.Headers["Range"];
-			if (range != null && range.StartsWith("bytes=") && range.EndsWith("-"))
-				from = long.Parse(range.Substring(6, range.Length - 7), CultureInfo.InvariantCulture);
-			if (from > 0 && from <= bytes.Length)
+			var bounds = range != null && range.StartsWith("bytes=") ? range.Substring(6).Split('-') : null;
+			long from = bounds != null ? long.Parse(bounds[0], CultureInfo.InvariantCulture) : 0;
+			long to = bounds != null && bounds[1].Length > 0 ? Math.Min(long.Parse(bounds[1], CultureInfo.InvariantCulture), bytes.Length - 1) : bytes.Length - 1;
+			if (bounds != null && from <= to)
 			{
-				response.AddHeader("Content-Range", string.Format("bytes {0}-{1}/{2}", from, bytes.Length - 1, bytes.Length));
-				Send(response, 206, "application/octet-stream", bytes.Skip((int)from).ToArray());
+				response.AddHeader("Content-Range", string.Format("bytes {0}-{1}/{2}", from, to, bytes.Length));
+				var part = new byte[to - from + 1];
+				Array.Copy(bytes, from, part, 0, part.Length);
+				Send(response, 206, "application/octet-stream", part);
 			}
 			else
 				Send(response, 200, "application/octet-stream", bytes);

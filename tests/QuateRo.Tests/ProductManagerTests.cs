@@ -72,7 +72,7 @@ namespace QuateRo.Tests
 				var location = StoreFixtures.AddLocation(manager.StorageManager, games);
 				var product = MakeProduct(13, "00013");
 				product.SetValue("Beam", new CachedBits(StoreFixtures.MakeTorrent("game", "http://127.0.0.1:1/none/",
-					Tuple.Create("run.sh", script.Length), Tuple.Create("data/level.bin", data.Length))));
+					Tuple.Create("run.sh", script), Tuple.Create("data/level.bin", data))));
 				manager.Products.Add(product);
 				var statuses = new List<Type>();
 				product.PropertyChanged += (s, e) => { if (e.PropertyName == "Status") statuses.Add(product.Status.GetType()); };
@@ -129,19 +129,29 @@ namespace QuateRo.Tests
 		}
 
 		[Fact]
-		public void PausingStopsTheTransfer()
+		public void DownloadCutOffAtExitResumesAtStartThenPausesAndUninstalls()
 		{
 			var gate = new ManualResetEvent(false);
 			using (var server = new LocalHttpServer((n, r) => { gate.WaitOne(); return Tuple.Create(200, new string('y', 1000)); }))
 			{
 				var games = Path.Combine(folder, "Games");
+				var beam = new CachedBits(StoreFixtures.MakeTorrent("game", "http://127.0.0.1:1/none/", Tuple.Create("big.bin", new string('y', 5000))));
 				var manager = new ProductManager(StoreFixtures.MakeProfile(new Uri(server.BaseUri, "seed/").ToString(), 13), folder);
 				var location = StoreFixtures.AddLocation(manager.StorageManager, games);
 				var product = MakeProduct(13, "00013");
-				product.SetValue("Beam", new CachedBits(StoreFixtures.MakeTorrent("game", "http://127.0.0.1:1/none/", Tuple.Create("big.bin", 5000))));
+				product.SetValue("Beam", beam);
 				manager.Products.Add(product);
-
 				((InstallableStatus)product.Status).Install(location);
+				Assert.True(Pump.Until(() => product.Status is DownloadingStatus && !(product.Status is HashingStatus)));
+				manager.Stop();
+
+				// The next start: the catalogue arrives after the call to resume.
+				manager = new ProductManager(StoreFixtures.MakeProfile(new Uri(server.BaseUri, "seed/").ToString(), 13), folder);
+				StoreFixtures.AddLocation(manager.StorageManager, games);
+				manager.AutoResumeDownloads();
+				product = MakeProduct(13, "00013");
+				product.SetValue("Beam", beam);
+				manager.Products.Add(product);
 				Assert.True(Pump.Until(() => product.Status is DownloadingStatus && !(product.Status is HashingStatus)));
 				Assert.True(manager.HasAnyRunningTorrents);
 
@@ -150,6 +160,72 @@ namespace QuateRo.Tests
 				gate.Set();
 				Assert.False(manager.HasAnyRunningTorrents);
 				Assert.Equal("paused", File.ReadAllText(Path.Combine(games, "13.status")));
+
+				bool uninstalled = false;
+				var uninstaller = manager.CreateUninstaller(product);
+				uninstaller.TaskSucceeded += (s, e) => uninstalled = true;
+				uninstaller.BeginUninstalling();
+				Assert.True(Pump.Until(() => uninstalled));
+				Assert.IsType<InstallableStatus>(product.Status);
+				Assert.False(Directory.Exists(Path.Combine(games, "00013")));
+			}
+		}
+
+		[Fact]
+		public void UpgradeAndRepairLeaveTheSeedsFiles()
+		{
+			var served = new Dictionary<string, string>
+			{
+				{ "readme.txt", "version 1\n" },
+				{ "data.bin", new string(Enumerable.Range(0, 40000).Select(i => (char)('a' + i % 26)).ToArray()) },
+			};
+			using (var server = new LocalHttpServer((n, r) => Tuple.Create(200, served[r.Substring(r.LastIndexOf('/') + 1)])))
+			{
+				var games = Path.Combine(folder, "Games");
+				StoreFixtures.PutInstalledData(games, 14);
+				File.WriteAllText(Path.Combine(games, "00014", "big.bin"), new string('z', 1000));
+				var manager = new ProductManager(StoreFixtures.MakeProfile(new Uri(server.BaseUri, "seed/").ToString(), 13, 14), folder);
+				var location = StoreFixtures.AddLocation(manager.StorageManager, games);
+				var product = MakeProduct(13, "00013");
+				Action publish = () =>
+				{
+					product.SetValue("BeamSize", (long)served.Values.Sum(v => v.Length));
+					product.SetValue("Beam", new CachedBits(StoreFixtures.MakeTorrent("game", "http://127.0.0.1:1/none/",
+						Tuple.Create("readme.txt", served["readme.txt"]), Tuple.Create("data.bin", served["data.bin"]))));
+				};
+				Func<bool> filesAreTheSeeds = () => served.All(f => File.ReadAllText(Path.Combine(games, "00013", f.Key)) == f.Value);
+				publish();
+				manager.Products.Add(product);
+				((InstallableStatus)product.Status).Install(location);
+				Assert.True(Pump.Until(() => product.Status is LaunchableStatus));
+				Assert.True(filesAreTheSeeds());
+
+				// One piece changes at the same length, and the text grows (every piece after it moves).
+				served["data.bin"] = served["data.bin"].Substring(0, 20000) + "ZZZZZZZZZZ" + served["data.bin"].Substring(20010);
+				served["readme.txt"] = "version 2\n-- with new notes\n";
+				publish();
+				var launchable = (LaunchableStatus)product.Status;
+				Assert.True(launchable.HasUpgrade);
+
+				// The growth is this game's, not the folder's: no room left refuses it.
+				location.Volume.FreeSpaceLimit = long.MaxValue / 2;
+				Assert.Throws<OutOfSpaceException>(() => launchable.Upgrade());
+				location.Volume.FreeSpaceLimit = null;
+				launchable.Upgrade();
+				Assert.True(Pump.Until(() => product.Status is LaunchableStatus && !((LaunchableStatus)product.Status).HasUpgrade));
+				Assert.True(filesAreTheSeeds());
+
+				// A corrupted stretch within one piece: that piece alone is fetched again.
+				using (var file = File.OpenWrite(Path.Combine(games, "00013", "data.bin")))
+				{
+					file.Position = 35000;
+					file.Write(new byte[1000], 0, 1000);
+				}
+				var requests = server.RequestCount;
+				manager.RepairProductInstallation(product);
+				Assert.True(Pump.Until(() => product.Status is LaunchableStatus));
+				Assert.True(filesAreTheSeeds());
+				Assert.Equal(requests + 1, server.RequestCount);
 			}
 		}
 

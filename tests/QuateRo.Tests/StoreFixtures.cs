@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Text;
 using QuateRo.Storage;
 using QuateRo.Store;
@@ -16,13 +17,19 @@ namespace QuateRo.Tests
 	internal static class StoreFixtures
 	{
 		/// <summary>
-		/// A bencoded multi-file torrent whose url-list names the seed.
+		/// A bencoded multi-file torrent of the files' texts, whose url-list names the seed.
 		/// </summary>
-		public static byte[] MakeTorrent(string name, string seed, params Tuple<string, int>[] files)
+		public static byte[] MakeTorrent(string name, string seed, params Tuple<string, string>[] files)
 		{
-			var info = "d5:filesl" + string.Concat(files.Select(f => "d6:lengthi" + f.Item2 + "e4:pathl" + string.Concat(f.Item1.Split('/').Select(Str)) + "ee")) +
-				"e4:name" + Str(name) + "12:piece lengthi16384e6:pieces0:e";
-			return Encoding.UTF8.GetBytes("d4:info" + info + "8:url-list" + Str(seed) + "e");
+			const int pieceLength = 16384;
+			var data = Encoding.UTF8.GetBytes(string.Concat(files.Select(f => f.Item2)));
+			var pieces = new List<byte>();
+			using (var sha1 = SHA1.Create())
+				for (int offset = 0; offset < data.Length; offset += pieceLength)
+					pieces.AddRange(sha1.ComputeHash(data, offset, Math.Min(pieceLength, data.Length - offset)));
+			var info = "d5:filesl" + string.Concat(files.Select(f => "d6:lengthi" + Encoding.UTF8.GetByteCount(f.Item2) + "e4:pathl" + string.Concat(f.Item1.Split('/').Select(Str)) + "ee")) +
+				"e4:name" + Str(name) + "12:piece lengthi" + pieceLength + "e6:pieces" + pieces.Count + ":";
+			return Encoding.UTF8.GetBytes("d4:info" + info).Concat(pieces).Concat(Encoding.UTF8.GetBytes("e8:url-list" + Str(seed) + "e")).ToArray();
 		}
 
 		private static string Str(string text)

@@ -128,14 +128,16 @@ namespace QuateRo.Storage
         /// </summary>
         internal void MeasureStoredData()
         {
-            long size = 0;
-            foreach (var id in products)
-            {
-                var dataFolder = new DirectoryInfo(GetDataPath(id));
-                if (dataFolder.Exists)
-                    size += dataFolder.EnumerateFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);
-            }
-            StoredDataSize = size;
+            StoredDataSize = products.Sum(MeasureProductData);
+        }
+
+        /// <summary>
+        /// The size of one product's data folder.
+        /// </summary>
+        internal long MeasureProductData(ProductID id)
+        {
+            var dataFolder = new DirectoryInfo(GetDataPath(id));
+            return dataFolder.Exists ? dataFolder.EnumerateFiles("*", SearchOption.AllDirectories).Sum(f => f.Length) : 0;
         }
 
         #region INotifyPropertyChanged Members

@@ -43,6 +43,7 @@ namespace QuateRo.Store
 		private FetchRequest prerequisitesFetch;
 		private bool allowUploading;
 		private bool prerequisitesAreLoaded;
+		private bool autoResumeDownloads;
 
 		public ProductManager(Profile profile, string cacheDirectory)
 		{
@@ -250,10 +251,15 @@ namespace QuateRo.Store
 
 			if (ReadTransferState(location, product.ID) != StateComplete)
 			{
-				// Data left from a transfer that hasn't finished: it goes on when started again.
+				// Data left from a transfer that hasn't finished: it goes on when started again, or
+				// at once when it was downloading as the program last ended.
 				transfer = CreateTransfer(product, location);
 				if (transfer != null)
+				{
 					product.Status = transfer.CreateStatus();
+					if (autoResumeDownloads && ReadTransferState(location, product.ID) == StateDownloading)
+						transfer.StartDownload();
+				}
 				return;
 			}
 
@@ -360,7 +366,10 @@ namespace QuateRo.Store
 		private void BeginDownload(Product product, StorageLocation location)
 		{
 			WriteTransferState(location, product.ID, StateDownloading);
-			var transfer = CreateTransfer(product, location);
+			// Adding the product to the location may have made its transfer already.
+			TorrentTransfer transfer;
+			if (!transfers.TryGetValue(product.ID, out transfer))
+				transfer = CreateTransfer(product, location);
 			if (transfer != null)
 				transfer.StartDownload();
 			ComputeProductStatus(product);
@@ -405,11 +414,13 @@ namespace QuateRo.Store
 		}
 
 		/// <summary>
-		/// Starts the transfers that were downloading when the program last ended.
+		/// Starts the transfers that were downloading when the program last ended, now and as
+		/// their products arrive.
 		/// </summary>
 		public void AutoResumeDownloads()
 		{
 			VerifyAccess();
+			autoResumeDownloads = true;
 			foreach (var transfer in transfers.Values.ToList())
 			{
 				if (!transfer.IsRunning && ReadTransferState(transfer.Location, transfer.Product.ID) == StateDownloading)
@@ -445,7 +456,7 @@ namespace QuateRo.Store
 			var beam = product.Beam;
 			if (location == null || beam == null)
 				throw new InvalidOperationException("Nothing to upgrade.");
-			long growth = Math.Max(0, product.GetProductDataSize() - location.StoredDataSize);
+			long growth = Math.Max(0, product.GetProductDataSize() - location.MeasureProductData(product.ID));
 			if (!location.CouldAccept(growth))
 				throw new OutOfSpaceException(string.Format("No room for the upgrade of {0} in {1}.", product.ID, location.Path));
 			StartTransfer(product, location, beam);

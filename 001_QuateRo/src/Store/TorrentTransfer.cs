@@ -20,6 +20,7 @@ namespace QuateRo.Store
 		private readonly TorrentManager manager;
 		private readonly DispatcherTimer tickTimer;
 		private TorrentMonitor monitor;
+		private bool closed;
 
 		public TorrentTransfer(ProductManager owner, Product product, StorageLocation location)
 		{
@@ -105,6 +106,7 @@ namespace QuateRo.Store
 		/// </summary>
 		public void Close()
 		{
+			closed = true;
 			tickTimer.Stop();
 			manager.Stop();
 			Owner.Engine.Unregister(manager);
@@ -125,6 +127,9 @@ namespace QuateRo.Store
 
 		private void HandleStateChanged()
 		{
+			// A closed transfer's last changes (its stop) no longer concern the product.
+			if (closed)
+				return;
 			if (!IsRunning)
 				tickTimer.Stop();
 			if (manager.State == TorrentState.Seeding && manager.Complete)
