@@ -121,7 +121,8 @@ namespace QuateRo
 
 		/// <summary>
 		/// Unpacks the package and starts the unpacked program to apply it; true when the caller
-		/// must now exit. The package is used up either way.
+		/// must now exit. The package is deleted once that copy has it, and kept for a retry when
+		/// it couldn't be handed on.
 		/// </summary>
 		public static bool BeginUpdatingFromStashedPackage(string packagePath)
 		{
@@ -133,6 +134,7 @@ namespace QuateRo
 				Trace.Info(Trace.Upgrade, "Applying the update unpacked in {0}.", unpacked);
 				Process.Start(new ProcessStartInfo(Path.Combine(unpacked, EntryFileName),
 					string.Format("{0} \"{1}\"", ApplyArgument, installPath)) { UseShellExecute = false });
+				IoHelpers.DeleteFileEatException(packagePath);
 				return true;
 			}
 			catch (Exception ex)
@@ -140,16 +142,13 @@ namespace QuateRo
 				Trace.Error(Trace.Upgrade, ex, "Couldn't apply the update package.");
 				return false;
 			}
-			finally
-			{
-				IoHelpers.DeleteFileEatException(packagePath);
-			}
 		}
 
 		/// <summary>
 		/// Run first at start. With the updater's arguments (<c>/apply-update "install folder"</c>),
 		/// this is the unpacked copy: it waits for the old instance to give up its gate, copies
-		/// itself over the installed program, starts it, and returns true so the caller exits.
+		/// itself over the installed program, starts it (updated or not), and returns true so the
+		/// caller exits.
 		/// </summary>
 		public static bool CheckUpdateArgs(string[] args, string instanceGatingId)
 		{
@@ -172,11 +171,15 @@ namespace QuateRo
 					}
 				}
 				Trace.Info(Trace.Upgrade, "Update copied to {0}.", installPath);
-				Process.Start(Path.Combine(installPath, EntryFileName));
 			}
 			catch (Exception ex)
 			{
 				Trace.Error(Trace.Upgrade, ex, "Couldn't apply the update.");
+			}
+			try { Process.Start(Path.Combine(installPath, EntryFileName)); }
+			catch (Exception ex)
+			{
+				Trace.Error(Trace.Upgrade, ex, "Couldn't start the installed program.");
 			}
 			return true;
 		}

@@ -156,7 +156,7 @@ namespace QuateRo
 			var result = (SignInTask.Result)e.Status;
 			EndTask();
 			var app = Application.Current;
-			Remember(result.Credentials, app);
+			Remember(result.Credentials, GetCredentialsPath(app));
 			try { WriteOfflineProfile(Path.Combine(app.GetProfilePath(result.Profile), OfflineProfileFileName), result.Profile, result.Credentials); }
 			catch (Exception ex)
 			{
@@ -228,7 +228,7 @@ namespace QuateRo
 		/// <summary>
 		/// Keeps what the settings allow of the credentials that signed in, in memory and on disk.
 		/// </summary>
-		private void Remember(LoginCredentials used, Application app)
+		internal void Remember(LoginCredentials used, string credentialsPath)
 		{
 			var kept = !RememberUser ? null : RememberPassword ? used : new LoginCredentials(used.UserName, null);
 			bool unchanged = Credentials == null ? kept == null
@@ -239,7 +239,7 @@ namespace QuateRo
 			try
 			{
 				if (kept != null)
-					kept.Write(GetCredentialsPath(app));
+					kept.Write(credentialsPath);
 				else
 					DestroyLoginCredentials();
 			}
@@ -252,12 +252,13 @@ namespace QuateRo
 		}
 
 		/// <summary>
-		/// Forgets the remembered credentials in memory; <see cref="DestroyLoginCredentials"/> removes
-		/// the stored ones.
+		/// Forgets the remembered credentials in memory, and with them the choice to keep the
+		/// password; <see cref="DestroyLoginCredentials"/> removes the stored ones.
 		/// </summary>
 		public void ForgetCredentials()
 		{
 			VerifyAccess();
+			RememberPassword = AutoSignin = false;
 			if (Credentials == null)
 				return;
 			Credentials = null;

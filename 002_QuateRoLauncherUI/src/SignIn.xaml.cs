@@ -24,8 +24,17 @@ namespace QuateRo.Launcher.UI
 			Icon = UiHelpers.LoadWin32Icon(Application.Current.GetType().Module, "#32512");
 			if (state != App.Current.SignInState)
 				SignInControl.RebindState(state);
+			RememberMe.IsChecked = state.RememberPassword;
 			state.RegisterListener(this);
 			Closed += (s, e) => state.UnregisterListener(this);
+		}
+
+		/// <summary>
+		/// Keeping the password is what lets the next start sign in at once.
+		/// </summary>
+		private void RememberMe_Click(object sender, RoutedEventArgs e)
+		{
+			state.RememberPassword = state.AutoSignin = RememberMe.IsChecked == true;
 		}
 
 		/// <summary>
@@ -72,7 +81,7 @@ namespace QuateRo.Launcher.UI
 					FailureText.Text = "The e-mail address or password is not right.";
 					break;
 				case SignInTask.LoginFailureCode.ServerUnavailable:
-					FailureText.Text = "The QuateRo server can't be reached, and this account has not signed in on this computer before.";
+					FailureText.Text = "The QuateRo server can't be reached, and this account has not signed in on this computer before with this password.";
 					break;
 				case SignInTask.LoginFailureCode.InvalidResponse:
 					FailureText.Text = "The QuateRo server sent an answer that can't be read. Please try again later.";

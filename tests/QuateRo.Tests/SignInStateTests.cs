@@ -48,6 +48,28 @@ namespace QuateRo.Tests
 		}
 
 		[Fact]
+		public void PasswordIsKeptOnlyWhenAsked()
+		{
+			MonoDispatcherFix.Ensure();
+			var path = Path.Combine(folder, "LoginCredentials.dat");
+			var oldPath = Path.Combine(folder, "Login.dat");
+			var state = new SignInState(null, true);
+			Assert.False(state.RememberPassword);
+
+			state.Remember(new LoginCredentials("ann@example.org", Secure("pw")), path);
+			Assert.Equal("ann@example.org", SignInState.ReadCredentials(path, oldPath).UserName);
+			Assert.Null(SignInState.ReadCredentials(path, oldPath).Password);
+
+			state.RememberPassword = state.AutoSignin = true;
+			state.Remember(new LoginCredentials("ann@example.org", Secure("pw")), path);
+			Assert.True(CryptoHelpers.PasswordsEqual(Secure("pw"), SignInState.ReadCredentials(path, oldPath).Password));
+
+			state.ForgetCredentials();
+			Assert.Null(state.Credentials);
+			Assert.False(state.RememberPassword || state.AutoSignin);
+		}
+
+		[Fact]
 		public void OlderCredentialsFileStillLoads()
 		{
 			var oldPath = Path.Combine(folder, "Login.dat");
