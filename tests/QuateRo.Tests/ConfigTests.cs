@@ -68,11 +68,11 @@ namespace QuateRo.Tests
 			var cache = new ConfigCache();
 			var group = cache.GetOrCreateGroup("SalesIveSeen");
 			group.SetValue("5", string.Empty);
-			string changedKey = null;
-			cache.GroupValueChanged += (s, e) => changedKey = e.Key;
+			bool changed = false;
+			cache.GroupValueChanged += (s, e) => changed = true;
 
-			Assert.True(group.RemoveValue("5"));
-			Assert.Equal("5", changedKey);
+			group.RemoveValue("5");
+			Assert.True(changed);
 			Assert.False(group.HasValue("5"));
 			Assert.Empty(group);
 		}

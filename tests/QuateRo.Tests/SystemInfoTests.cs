@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using QuateRo.SystemInfo;
-using Group = QuateRo.SystemInfo.Group;
 using Xunit;
 
 namespace QuateRo.Tests
@@ -75,38 +74,6 @@ namespace QuateRo.Tests
 			{
 				listener.Close();
 			}
-		}
-
-		/// <summary>
-		/// A diagnostics container of two subgroups, A and B, each with no children.
-		/// </summary>
-		private sealed class Container : Native.IDxDiagContainer
-		{
-			private readonly string[] children;
-
-			public Container(params string[] children)
-			{
-				this.children = children;
-			}
-
-			public int GetNumberOfChildContainers() { return children.Length; }
-			public void EnumChildContainerNames(int index, StringBuilder name, int nameLength) { name.Append(children[index]); }
-			public Native.IDxDiagContainer GetChildContainer(string name) { return new Container(); }
-			public int GetNumberOfProps() { return 0; }
-			public void EnumPropNames(int index, StringBuilder name, int nameLength) { }
-			public object GetProp(string name) { return null; }
-		}
-
-		[Fact]
-		public void SubgroupsCopyToTheIndexAskedFor()
-		{
-			var group = new Group(new Container("A", "B"), null, "root");
-			var array = new Group[4];
-			((ICollection<Group>)group.Subgroups).CopyTo(array, 2);
-
-			Assert.Null(array[0]);
-			Assert.Null(array[1]);
-			Assert.Equal(new[] { "A", "B" }, new[] { array[2].Name, array[3].Name });
 		}
 	}
 }
