@@ -27,40 +27,21 @@ namespace MonoTorrent.Client
 	}
 
 	/// <summary>
-	/// The engine the transfers run in; it owns the listen port.
+	/// The engine the transfers run in. With no peers there is no port to listen on and nothing
+	/// to share between the transfers, so it keeps nothing.
 	/// </summary>
-	public class ClientEngine : IDisposable
+	public class ClientEngine
 	{
-		private readonly List<TorrentManager> torrents = new List<TorrentManager>();
-
 		public ClientEngine(EngineSettings settings)
 		{
-			Settings = settings;
-		}
-
-		public EngineSettings Settings { get; private set; }
-
-		public IList<TorrentManager> Torrents
-		{
-			get { return torrents.AsReadOnly(); }
 		}
 
 		public void Register(TorrentManager manager)
 		{
-			lock (torrents)
-				torrents.Add(manager);
 		}
 
 		public void Unregister(TorrentManager manager)
 		{
-			lock (torrents)
-				torrents.Remove(manager);
-		}
-
-		public void Dispose()
-		{
-			foreach (var manager in torrents.ToArray())
-				manager.Stop();
 		}
 	}
 
@@ -104,15 +85,6 @@ namespace MonoTorrent.Client
 
 	public class TorrentStateChangedEventArgs : EventArgs
 	{
-		public TorrentStateChangedEventArgs(TorrentState oldState, TorrentState newState)
-		{
-			OldState = oldState;
-			NewState = newState;
-		}
-
-		public TorrentState OldState { get; private set; }
-
-		public TorrentState NewState { get; private set; }
 	}
 
 	/// <summary>
@@ -135,15 +107,12 @@ namespace MonoTorrent.Client
 		{
 			Torrent = torrent;
 			SavePath = savePath;
-			Settings = settings;
 			Monitor = new ConnectionMonitor();
 		}
 
 		public Torrent Torrent { get; private set; }
 
 		public string SavePath { get; private set; }
-
-		public TorrentSettings Settings { get; private set; }
 
 		public ConnectionMonitor Monitor { get; private set; }
 
@@ -169,17 +138,15 @@ namespace MonoTorrent.Client
 
 		private void SetState(TorrentState state)
 		{
-			TorrentState old;
 			lock (stateLock)
 			{
-				old = State;
-				if (old == state)
+				if (State == state)
 					return;
 				State = state;
 			}
 			var handler = TorrentStateChanged;
 			if (handler != null)
-				handler(this, new TorrentStateChangedEventArgs(old, state));
+				handler(this, new TorrentStateChangedEventArgs());
 		}
 
 		/// <summary>

@@ -5,7 +5,6 @@
 // requests. It speaks no peer protocol: no peer ever connects.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -35,11 +34,6 @@ namespace MonoTorrent.Common
 	/// </summary>
 	public class Software
 	{
-		public Software(string shortId)
-		{
-			ShortId = shortId;
-		}
-
 		public string ShortId { get; private set; }
 	}
 
@@ -102,13 +96,6 @@ namespace MonoTorrent.Common
 		/// The web seeds (BEP 19 url-list); more can be added before the download starts.
 		/// </summary>
 		public List<string> GetRightHttpSeeds { get; private set; }
-
-		public static Torrent Load(Stream stream)
-		{
-			var data = new MemoryStream();
-			stream.CopyTo(data);
-			return Load(data.ToArray());
-		}
 
 		public static Torrent Load(byte[] data)
 		{

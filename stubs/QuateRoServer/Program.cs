@@ -2,7 +2,8 @@
 // upload endpoints the launcher calls), so the launcher can be used against this machine. It
 // answers from the files in data/ (each says at its top that it is stand-in data). Sign-in is a
 // plain user list, billing always answers unpaid, and product data is served from data/games
-// as torrents whose web seed is this server.
+// as torrents whose web seed is this server. The status messages that launchers send through
+// the broker are printed, as its requests are.
 //
 //   QuateRoServer.exe <port> [<broker host> [<upload folder>]]
 using System;
@@ -15,7 +16,9 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
+using System.Text.RegularExpressions;
 using RabbitMQ.Client;
+using RabbitMQ.Client.Events;
 
 namespace QuateRoServer
 {
@@ -26,6 +29,12 @@ namespace QuateRoServer
 		private static string brokerHost;
 		private static string uploadPath;
 		private static readonly ConcurrentDictionary<string, XElement> tokens = new ConcurrentDictionary<string, XElement>();
+		private static IConnection statusConnection;
+
+		/// <summary>
+		/// The stand-in's own queue for what launchers send to client_messages.
+		/// </summary>
+		private const string StatusQueue = "quatero-server.status";
 
 		private static int Main(string[] args)
 		{
@@ -43,6 +52,7 @@ namespace QuateRoServer
 			listener.Prefixes.Add(baseUrl);
 			listener.Start();
 			Console.WriteLine("QuateRo stand-in server on {0}", baseUrl);
+			ListenForStatusMessages();
 			while (true)
 			{
 				var context = listener.GetContext();
@@ -184,7 +194,7 @@ namespace QuateRoServer
 			var token = Guid.NewGuid().ToString("N");
 			tokens[token] = user;
 			var queue = "client." + id;
-			ProvisionQueue(queue);
+			ProvisionQueue(queue, id);
 			string machineId;
 			form.TryGetValue("mid", out machineId);
 
@@ -201,18 +211,46 @@ namespace QuateRoServer
 				new XElement("WebSeeds", new XElement("Seed", baseUrl + "seed/"))));
 		}
 
+		private static IConnection ConnectToBroker()
+		{
+			return new ConnectionFactory { HostName = brokerHost, UserName = "guest", Password = "guest" }.CreateConnection();
+		}
+
 		/// <summary>
-		/// Declares the exchange the launcher sends to and the user's queue it listens on.
+		/// Prints each status message that launchers send (to client_messages, routed by user id).
 		/// </summary>
-		private static void ProvisionQueue(string queue)
+		private static void ListenForStatusMessages()
 		{
 			try
 			{
-				using (var connection = new ConnectionFactory { HostName = brokerHost, UserName = "guest", Password = "guest" }.CreateConnection())
+				statusConnection = ConnectToBroker();
+				var channel = statusConnection.CreateModel();
+				channel.ExchangeDeclare("client_messages", ExchangeType.Direct, true, false, null);
+				channel.QueueDeclare(StatusQueue, false, false, true, null);
+				var consumer = new EventingBasicConsumer(channel);
+				consumer.Received += (s, e) => Console.WriteLine("message from {0}: {1}", e.RoutingKey, Encoding.UTF8.GetString(e.Body));
+				channel.BasicConsume(StatusQueue, true, consumer);
+			}
+			catch (Exception ex)
+			{
+				Console.Error.WriteLine("No broker at {0}: {1}", brokerHost, ex.Message);
+			}
+		}
+
+		/// <summary>
+		/// Declares the exchange the launcher sends to and the user's queue it listens on, and
+		/// routes what the user's launcher sends to this stand-in.
+		/// </summary>
+		private static void ProvisionQueue(string queue, string userId)
+		{
+			try
+			{
+				using (var connection = ConnectToBroker())
 				using (var channel = connection.CreateModel())
 				{
 					channel.ExchangeDeclare("client_messages", ExchangeType.Direct, true, false, null);
 					channel.QueueDeclare(queue, true, false, false, null);
+					channel.QueueBind(StatusQueue, "client_messages", userId);
 				}
 			}
 			catch (Exception ex)
@@ -346,12 +384,25 @@ namespace QuateRoServer
 				Send(response, 200, "text/plain", Encoding.UTF8.GetBytes("no update"));
 		}
 
+		/// <summary>
+		/// Keeps the system profile (the XML of the multipart body's systemprofile part).
+		/// </summary>
 		private static void KeepUpload(HttpListenerRequest request, HttpListenerResponse response)
 		{
+			var boundary = "--" + request.ContentType.Substring(request.ContentType.IndexOf("boundary=", StringComparison.Ordinal) + "boundary=".Length);
+			string body;
+			using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
+				body = reader.ReadToEnd();
+			var part = body.Split(new[] { boundary }, StringSplitOptions.None).FirstOrDefault(p => p.Contains("name=\"systemprofile\""));
+			if (part == null)
+			{
+				Send(response, 400, "text/plain", Encoding.UTF8.GetBytes("no systemprofile"));
+				return;
+			}
+			var headersEnd = Regex.Match(part, "\r?\n\r?\n");
 			Directory.CreateDirectory(uploadPath);
-			var name = Path.Combine(uploadPath, "system-" + DateTime.UtcNow.ToString("yyyyMMddHHmmssfff", CultureInfo.InvariantCulture) + ".txt");
-			using (var file = File.Create(name))
-				request.InputStream.CopyTo(file);
+			var name = Path.Combine(uploadPath, "system-" + DateTime.UtcNow.ToString("yyyyMMddHHmmssfff", CultureInfo.InvariantCulture) + ".xml");
+			File.WriteAllText(name, Regex.Replace(part.Substring(headersEnd.Index + headersEnd.Length), "\r?\n$", ""));
 			Send(response, 200, "text/plain", Encoding.UTF8.GetBytes("ok"));
 		}
 		#endregion

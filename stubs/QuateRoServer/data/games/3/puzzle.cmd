@@ -1,3 +1,4 @@
+@rem Stand-in data for the QuateRo web service stand-in (stubs/QuateRoServer).
 @echo off
 echo Puzzle Box is running.
 pause
