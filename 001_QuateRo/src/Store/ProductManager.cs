@@ -249,7 +249,8 @@ namespace QuateRo.Store
 				return;
 			}
 
-			if (ReadTransferState(location, product.ID) != StateComplete)
+			var transferState = ReadTransferState(location, product.ID);
+			if (transferState != StateComplete)
 			{
 				// Data left from a transfer that hasn't finished: it goes on when started again, or
 				// at once when it was downloading as the program last ended.
@@ -257,7 +258,7 @@ namespace QuateRo.Store
 				if (transfer != null)
 				{
 					product.Status = transfer.CreateStatus();
-					if (autoResumeDownloads && ReadTransferState(location, product.ID) == StateDownloading)
+					if (autoResumeDownloads && transferState == StateDownloading)
 						transfer.StartDownload();
 				}
 				return;
