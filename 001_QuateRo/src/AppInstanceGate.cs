@@ -39,9 +39,10 @@ namespace QuateRo
         public AppInstanceGate(string instanceId)
         {
             this.InstanceId = instanceId;
-            this.MainInstanceMutexId = this.InstanceId + ".Main";
-            this.SetupEventId = this.InstanceId + ".Go";
-            this.AckEventId = this.InstanceId + ".Ack";
+            // Global, like the IPC port, so instances in other sessions see the same gate.
+            this.MainInstanceMutexId = @"Global\" + this.InstanceId + ".Main";
+            this.SetupEventId = @"Global\" + this.InstanceId + ".Go";
+            this.AckEventId = @"Global\" + this.InstanceId + ".Ack";
             this.IpcId = @"Global\" + this.InstanceId;
             this.RemoteUri = "Proxy";
             this.RemoteUrl = @"ipc://" + this.IpcId + "/" + this.RemoteUri;

@@ -255,11 +255,11 @@ namespace QuateRo
             if(list.Count - index < count) throw new ArgumentOutOfRangeException("count");
             if(findFunc == null) throw new ArgumentNullException("findFunc");
 
-            // The returned position is relative to index, not to the list. With index 5 and a
-            // match at list[7], the result is 2.
+            // The returned position is in the list, like the other searches here. With index 5
+            // and a match at list[7], the result is 7.
             for(int i = 0; i < count; i++)
             {
-                if(findFunc(list[index + i])) return i;
+                if(findFunc(list[index + i])) return index + i;
             }
 
             return -1;

@@ -88,8 +88,9 @@ namespace QuateRo
 		public static int IndexOfMatchingBrace(this string text, int startIndex, int count, char closingBrace)
 		{
 			char openingBrace = text[startIndex];
+			// The brace at startIndex is already counted, so the scan starts after it.
 			int nestTracer = 1;
-			for (int i = 0; i < count; i++)
+			for (int i = 1; i < count; i++)
 			{
 				char ch = text[startIndex + i];
 				if (ch == closingBrace)

@@ -42,9 +42,12 @@ public sealed class PortMapping : DispatcherObject
 				}
 		}
 
-		private int numMappings;
 		/// <summary>
-		/// Used both as the mapping lifetime sent to the router and as the renewal interval.
+		/// Started mappings of all instances, which share the device set and its discovery.
+		/// </summary>
+		private static int numMappings;
+		/// <summary>
+		/// The mapping lifetime sent to the router; each mapping is renewed at half of it.
 		/// </summary>
 		private TimeSpan lifetime = TimeSpan.FromMinutes(15.0);
 		private Dictionary<INatDevice, DispatcherTimer> refreshTimers = new Dictionary<INatDevice, DispatcherTimer>();
@@ -114,7 +117,7 @@ public sealed class PortMapping : DispatcherObject
 				DispatcherTimer timer;
 				if (refreshTimers.TryGetValue(device, out timer))
 						timer.Stop();
-				timer = new DispatcherTimer(lifetime,
+				timer = new DispatcherTimer(TimeSpan.FromTicks(lifetime.Ticks / 2),
 				                            DispatcherPriority.Normal,
 				                            refreshTimer_Tick,
 				                            Dispatcher);
@@ -207,7 +210,7 @@ public sealed class PortMapping : DispatcherObject
 		{
 				VerifyAccess();
 				NatUtility.DeviceFound += map.NatUtility_DeviceFound;
-				// The first mapping on this instance hooks the shared device set and starts
+				// The first started mapping of any instance hooks the shared device set and starts
 				// discovery; RemoveMapping undoes it at zero.
 				if (numMappings == 0) {
 						NatUtility.DeviceFound += NatUtility_DeviceFound_S;

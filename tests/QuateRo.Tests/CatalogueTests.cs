@@ -122,6 +122,25 @@ namespace QuateRo.Tests
 		}
 
 		[Fact]
+		public void AFeedTheServerRefusedIsFetchedAgainOnceOnline()
+		{
+			using (var server = new LocalHttpServer((n, path) => n == 1 || Reply(path) == null ? Tuple.Create(404, "") : Tuple.Create(200, Reply(path))))
+			{
+				WebRequest.DefaultWebProxy = new WebProxy(server.BaseUri, true);
+				var profile = StoreFixtures.MakeProfile("http://127.0.0.1:1/", 1);
+				var cache = new ProductCacheOfVersion1(new ProductManager(profile, folder), Path.Combine(folder, "Products"));
+				cache.Start();
+				Assert.True(Pump.Until(() => server.RequestCount == 1));
+				Pump.Until(() => false, 300);
+				Assert.Empty(cache.Objects);
+
+				profile.UpdateToNewSnapshot(StoreFixtures.OnlineSnapshot());
+				Assert.True(Pump.Until(() => cache.Objects.Count == 3));
+				cache.Stop();
+			}
+		}
+
+		[Fact]
 		public void ACategoryPlaceholderIsFilledAndKeepsItsProducts()
 		{
 			var cache = new CategoryCache(folder);

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using QuateRo.Messaging;
 using QuateRo.Store;
 using Xunit;
@@ -61,6 +63,28 @@ namespace QuateRo.Tests
 				Assert.Equal("K-9", extraKey.value);
 				Assert.Equal(0u, broker.Channel.MessageCount(broker.Queue));
 			}
+		}
+
+		[Fact]
+		public void TheConnectionsTraceLeavesThePasswordOut()
+		{
+			var written = new StringWriter();
+			var traceListener = new TextWriterTraceListener(written);
+			System.Diagnostics.Trace.Listeners.Add(traceListener);
+			var level = Trace.ServerMessaging.Level;
+			Trace.ServerMessaging.Level = TraceLevel.Verbose;
+			try
+			{
+				var parameters = new ConnectionParameters { Host = "127.0.0.1", VHost = "/", UserName = "guest", Password = "not-guests-password" };
+				Assert.ThrowsAny<Exception>(() => new Connection(parameters).Start());
+			}
+			finally
+			{
+				Trace.ServerMessaging.Level = level;
+				System.Diagnostics.Trace.Listeners.Remove(traceListener);
+			}
+			Assert.Contains("mq://guest@127.0.0.1/", written.ToString());
+			Assert.DoesNotContain("not-guests-password", written.ToString());
 		}
 	}
 }

@@ -70,7 +70,8 @@ namespace QuateRo.Tests
 		public void DownloadKeepsOnlyAnInstallerWhoseChecksumMatches()
 		{
 			const string installer = "MZ installer bytes";
-			using (var server = new LocalHttpServer((n, r) => Tuple.Create(200, installer)))
+			int lateAsked = 0;
+			using (var server = new LocalHttpServer((n, r) => r.EndsWith("late.exe") && ++lateAsked == 1 ? Tuple.Create(404, "") : Tuple.Create(200, installer)))
 			{
 				var good = Parse(new Uri(server.BaseUri, "files/good.exe").ToString(), Md5Hex(installer), "");
 				good.InitDownloadPath(folder);
@@ -91,6 +92,16 @@ namespace QuateRo.Tests
 				Assert.True(Pump.Until(() => maxBytes > 0 && bad.BytesDownloaded == 0));
 				Assert.False(bad.IsInstallerDownloaded);
 				Assert.False(File.Exists(bad.GetFilePath()));
+
+				// A download the server refused can be asked for again.
+				var late = Parse(new Uri(server.BaseUri, "files/late.exe").ToString(), Md5Hex(installer), "");
+				late.InitDownloadPath(folder);
+				Pump.Until(() => false, 500);
+				late.Download();
+				Assert.True(Pump.Until(() => !late.IsDownloading));
+				Assert.False(late.IsInstallerDownloaded);
+				late.Download();
+				Assert.True(Pump.Until(() => late.IsInstallerDownloaded));
 			}
 		}
 	}

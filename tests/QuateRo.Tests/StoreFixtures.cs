@@ -46,6 +46,18 @@ namespace QuateRo.Tests
 		}
 
 		/// <summary>
+		/// A signed-in snapshot of the same user, with a token and a queue: applied to an offline
+		/// profile, it takes that profile online.
+		/// </summary>
+		public static Profile OnlineSnapshot()
+		{
+			var xml = "<Profile id=\"Ab12Cd34Ef56Gh78\"><Token>t</Token><Name>Ann</Name><LicensedProducts/>" +
+				"<Queue name=\"q\"><Host>127.0.0.1</Host><Vhost>/</Vhost><Username>u</Username><Password>p</Password></Queue>" +
+				"<SessionId>s</SessionId><MachineId>m</MachineId></Profile>";
+			return Profile.Deserialize(new MemoryStream(Encoding.UTF8.GetBytes(xml)), "ann@example.org");
+		}
+
+		/// <summary>
 		/// This machine has no drive letters, so a volume (on /) is added to the manager the way
 		/// StorageManager.GetOrCreateVolume adds one once it has found the drive.
 		/// </summary>

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
 using QuateRo.Store;
 using Xunit;
 
@@ -60,10 +59,7 @@ namespace QuateRo.Tests
 				}
 
 				// Going online fetches the store front again.
-				var online = "<Profile id=\"Ab12Cd34Ef56Gh78\"><Token>t</Token><Name>Ann</Name><LicensedProducts/>" +
-					"<Queue name=\"q\"><Host>127.0.0.1</Host><Vhost>/</Vhost><Username>u</Username><Password>p</Password></Queue>" +
-					"<SessionId>s</SessionId><MachineId>m</MachineId></Profile>";
-				profile.UpdateToNewSnapshot(Profile.Deserialize(new MemoryStream(Encoding.UTF8.GetBytes(online)), "ann@example.org"));
+				profile.UpdateToNewSnapshot(StoreFixtures.OnlineSnapshot());
 				manager.CheckSalesData();
 
 				Assert.True(Pump.Until(() => manager.TopTen.Count == 2 && manager.OnSale.Count == 2 && manager.Categories.Any(c => c.Name == "Action")));

@@ -313,13 +313,14 @@ namespace QuateRo.CachedData
         internal static Schema GetSchema(Type type)
         {
             // Walks up the base chain so a subclass of an initialized type reuses its ancestor's
-            // schema; the walk stops before CacheObject itself.
-            for (; type != null && type != typeof(CacheObject); type = type.BaseType)
-            {
-                Schema schema;
-                if (schemas.TryGetValue(type, out schema))
-                    return schema;
-            }
+            // schema; the walk stops before CacheObject itself. Initialize adds under the same lock.
+            lock (schemas)
+                for (; type != null && type != typeof(CacheObject); type = type.BaseType)
+                {
+                    Schema schema;
+                    if (schemas.TryGetValue(type, out schema))
+                        return schema;
+                }
 
             // When no schema is registered, this returns a new empty schema, which is not stored;
             // after a walk that reaches CacheObject or null, its TargetType is CacheObject or
@@ -372,7 +373,7 @@ namespace QuateRo.CachedData
             {
                 // Inherited attributes are included, so properties overridden in a subclass keep
                 // their live metadata.
-                object[] attribs = prop.GetCustomAttributes(typeof(LivePropertyAttribute), true);
+                object[] attribs = Attribute.GetCustomAttributes(prop, typeof(LivePropertyAttribute), true);
                 if (attribs == null || attribs.Length == 0) continue;
 
                 // One property can carry several LiveMetadata attributes, and each one becomes its

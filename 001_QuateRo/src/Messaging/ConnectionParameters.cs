@@ -62,10 +62,13 @@ public class ConnectionParameters
 				};
 		}
 
+		/// <summary>
+		/// Leaves the password out, since this form is written to the trace.
+		/// </summary>
 		public override string ToString()
 		{
-				return string.Format("mq://{0}:{1}@{2}{3}-{4}",
-				                     userName, password, host, vHost, queue);
+				return string.Format("mq://{0}@{1}{2}-{3}",
+				                     userName, host, vHost, queue);
 		}
 }
 

@@ -144,8 +144,10 @@ namespace QuateRo.ProductLauncher
 
 		void Products_ProductLaunched(object sender, ProductLaunchEventArgs e)
 		{
-			// Launching a product adds game exit to the shutdown mask.
+			// Launching a product adds game exit to the shutdown mask, and an earlier game's exit
+			// no longer counts.
 			shutdownStatus |= ShutDownFlags.DidFinishPlaying;
+			currentStatus &= ~ShutDownFlags.DidFinishPlaying;
 		}
 
 		void Products_ProductShutdown(object sender, ProductShutdownEventArgs e)

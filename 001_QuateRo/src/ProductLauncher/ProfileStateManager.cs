@@ -157,8 +157,9 @@ namespace QuateRo.ProductLauncher
 
         private void SaveProductManagerSettings(ProductManager productManager)
         {
-            // Stored under the key UseTurboMode, not under the property name.
-            this.signInProfile.LocalConfig.SetValue("Launcher", "UseTurboMode", productManager.AllowUploading);
+            // Stored under the key UseTurboMode, not under the property name, in the config of
+            // the manager's own profile (the sign-in field may already have moved on).
+            productManager.Profile.LocalConfig.SetValue("Launcher", "UseTurboMode", productManager.AllowUploading);
         }
 
         private void LoadProductManagerSettings(ProductManager productManager)

@@ -249,9 +249,10 @@ namespace QuateRo.Storage
 		public static FileSecurity GetFileSecurity()
 		{
 			var usersAccount = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
-			var usersPermission = GetFSARule();
+			// A file has nothing to pass rights on to, so its rules carry no inheritance flags.
+			var usersPermission = new FileSystemAccessRule(usersAccount, GetFSARule().FileSystemRights, AccessControlType.Allow);
 
-			Trace.Info(Trace.ProductStorage, "Creating directory security object.");
+			Trace.Info(Trace.ProductStorage, "Creating file security object.");
 			var security = new FileSecurity();
 			Trace.Info(Trace.ProductStorage, "Adding access rules for local system.");
 			// local system shouldn't have a problem on any file
@@ -259,20 +260,16 @@ namespace QuateRo.Storage
 				new FileSystemAccessRule(
 					new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
 					FileSystemRights.FullControl,
-					InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
-					PropagationFlags.None,
 					AccessControlType.Allow)
 				);
 			Trace.Info(Trace.ProductStorage, "Adding access rules for user accounts.");
 			// users will definitely need read/write access plus all extended rights
 			security.AddAccessRule(usersPermission);
-			// users may delete the contained files and folders
+			// users may delete the file
 			security.AddAccessRule(
 				new FileSystemAccessRule(
 					usersAccount,
 					FileSystemRights.Delete,
-					InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
-					PropagationFlags.InheritOnly,
 					AccessControlType.Allow)
 				);
 			return security;

@@ -362,6 +362,14 @@ namespace QuateRo.Store
                     IsDownloading = false;
                 });
             });
+            // A download that ended in an error may be asked for again.
+            fetch.Completed += (s, e) =>
+            {
+                if (e.Error == null)
+                    return;
+                fetch = null;
+                IsDownloading = false;
+            };
             IsDownloading = true;
             fetch.Start();
         }

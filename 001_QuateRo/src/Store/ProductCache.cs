@@ -100,7 +100,8 @@ namespace QuateRo.Store
 
         private void FetchNewProductList ()
         {
-            if (fetchProductsRequest != null)
+            // A request that has ended, the one that failed included, is replaced by a new one.
+            if (fetchProductsRequest != null && fetchProductsRequest.IsRunning)
                 return;
 
             string path;

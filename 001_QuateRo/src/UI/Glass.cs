@@ -429,8 +429,10 @@ namespace QuateRo.UI {
 				}
 
 				// Glass must be turned off before detaching, because EnableGlass reads
-				// windowSource.
-				this.EnableGlass(false);
+				// windowSource; without a source there is no glass to turn off.
+				if (this.windowSource != null) {
+					this.EnableGlass(false);
+				}
 
 				this.AttachToWindowSource(null);
 				this.obj = null;

@@ -69,30 +69,31 @@ namespace QuateRo.UI
             AdornerLayer layer;
 
 
+            // The element's adorner is looked up rather than inferred from the old value, which a
+            // replay after loading doesn't know.
             // existing element -> no hint
             if (String.IsNullOrEmpty((string)e.NewValue)) {
-                if (!String.IsNullOrEmpty((string)e.OldValue)) {
-                    var adorner = FindAdorner(targetElement, out layer);
-                    if (adorner != null) {
-                        layer.Remove(adorner);
+                var adorner = FindAdorner(targetElement, out layer);
+                if (adorner != null) {
+                    // Its handlers go too, so a later reload doesn't bring the hint back.
+                    adorner.Unhook(targetElement);
+                    if (targetParentElement != null) {
+                        targetParentElement.Loaded -= adorner.hookTarget_Loaded;
+                        targetParentElement.Unloaded -= adorner.hookTarget_Unloaded;
                     }
                 }
             }
             else {
-                HintTextAdorner adorner;
+                // hint -> hint
+                HintTextAdorner adorner = FindAdorner(targetElement, out layer);
                 // no hint -> existing element
-                if (String.IsNullOrEmpty((string)e.OldValue)) {
+                if (adorner == null) {
                     // The new adorner adds itself to the layer in its constructor, so the layer is
                     // only checked here.
-                    layer = AdornerLayer.GetAdornerLayer(targetElement);
                     if (layer == null) {
                         return;
                     }
                     adorner = new HintTextAdorner(targetElement);
-                }
-                else {
-                    // hint -> hint
-                    adorner = FindAdorner(targetElement, out layer);
                 }
 
                 // set message
@@ -107,8 +108,7 @@ namespace QuateRo.UI
         private static void target_Loaded(object sender, RoutedEventArgs e)
         {
             var target = sender as FrameworkElement;
-            // The old value passed is null, so the replay always takes the new-adorner path, using
-            // the value current at load time.
+            // The replay uses the value current at load time; the old value isn't known.
             OnHintTextChanged(target, new DependencyPropertyChangedEventArgs(HintTextProperty, null, GetHintText(target)));
             target.Loaded -= new RoutedEventHandler(target_Loaded);
         }
@@ -237,6 +237,12 @@ namespace QuateRo.UI
             else if (target is PasswordBox) {
                 (target as PasswordBox).PasswordChanged -= new RoutedEventHandler(hookTarget_Recheck);
             }
+            else {
+                var tb = FindContainedTextBox(target);
+                if (tb != null) {
+                    tb.TextChanged -= hookTarget_Recheck;
+                }
+            }
 
             target.GotFocus -= hookTarget_Recheck;
             target.LostFocus -= hookTarget_Recheck;
@@ -268,8 +274,8 @@ namespace QuateRo.UI
                     var tb = FindContainedTextBox(target);
                     if (tb != null) {
                         isTextEmpty = (String.IsNullOrEmpty(tb.Text));
-                        // From here on, focus and ShowWhenFocused are read from the inner TextBox,
-                        // not from the adorned element.
+                        // From here on, focus is read from the inner TextBox; ShowWhenFocused stays
+                        // the adorned element's.
                         target = tb;
                     }
                     else {
@@ -279,7 +285,7 @@ namespace QuateRo.UI
             }
 
             // hide when focused
-            bool showWhenFocused = GetShowWhenFocused(target) || !target.IsFocused;
+            bool showWhenFocused = GetShowWhenFocused(AdornedElement) || !target.IsFocused;
 
             Visibility = (isTextEmpty && showWhenFocused) ? Visibility.Visible : Visibility.Hidden;
         }

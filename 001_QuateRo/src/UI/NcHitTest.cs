@@ -52,8 +52,14 @@ namespace QuateRo.UI
                     window = Window.GetWindow(obj);
                 }
 
-                // An element that is not yet in a window attaches nothing.
+                // An element that is not yet in a window attaches once it is loaded into one.
                 if (window == null) {
+                    var element = obj as FrameworkElement;
+                    if (element != null) {
+                        // Hooked once, however often the mark changes before the load.
+                        element.Loaded -= AttachWhenLoaded;
+                        element.Loaded += AttachWhenLoaded;
+                    }
                     return;
                 }
 
@@ -64,6 +70,15 @@ namespace QuateRo.UI
                     mgr = new HitTestManager(window);
                 }
                 mgr.Attach();
+            }
+
+            private static void AttachWhenLoaded(object sender, RoutedEventArgs e) {
+                var element = (FrameworkElement)sender;
+                element.Loaded -= AttachWhenLoaded;
+                // Unmarked again before it loaded: nothing to attach.
+                if (GetNonClientHitRegion(element) != NonClientHitRegion.Client) {
+                    AttachManager(element);
+                }
             }
 
             public static void DetachManager(DependencyObject obj) {

@@ -143,9 +143,9 @@ namespace QuateRo.UI
 
             var canvas = VisualTreeHelper.GetParent( elem ) as SimpleCanvas;
             if( canvas != null ) {
-                // Arrange only, not measure, so the panel's desired size is not recomputed when a
-                // child moves.
-                canvas.InvalidateArrange();
+                // The panel's desired size depends on its children's positions, so it is measured
+                // again, and then arranged.
+                canvas.InvalidateMeasure();
             }
         }
         #endregion
