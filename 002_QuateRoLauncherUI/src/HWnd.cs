@@ -123,27 +123,26 @@ namespace QuateRo.Launcher.UI
                 // styles share one class.
                 string name = string.Format("WndClass.{0:X}", style);
                 WindowClass entry;
-                // The lock covers only lookup and insertion; registration happens after it is
-                // released.
+                // The lock covers registration too, so no thread gets a class another thread is
+                // still registering.
                 lock (cache)
                 {
-                    if (cache.TryGetValue(name, out entry))
+                    if (!cache.TryGetValue(name, out entry))
                     {
-                        return entry;
+                        // not found so create
+                        entry = new WindowClass()
+                        {
+                            Name = name,
+                            Style = style,
+                        };
+                        cache.Add(name, entry);
                     }
-                    // not found so create
-                    entry = new WindowClass()
+                    // Checked again because an entry can be cached but unregistered if an earlier
+                    // Register threw.
+                    if (!entry.isRegistered)
                     {
-                        Name = name,
-                        Style = style,
-                    };
-                    cache.Add(name, entry);
-                }
-                // Checked again because an entry can be cached but unregistered if an earlier
-                // Register threw.
-                if (!entry.isRegistered)
-                {
-                    entry.Register();
+                        entry.Register();
+                    }
                 }
                 return entry;
             }

@@ -930,7 +930,9 @@ namespace QuateRo.Launcher.UI {
 			catch (OutOfSpaceException) {
 				MessageBox.Show(this, "The drive you've installed this game on doesn't have enough space for the update.", "No Space", MessageBoxButton.OK, MessageBoxImage.Exclamation);
 			}
-			catch {
+			catch (Exception error) {
+				// Any other failure is shown too, so the update isn't taken for started.
+				MessageBox.Show(this, error.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
 			}
 		}
 

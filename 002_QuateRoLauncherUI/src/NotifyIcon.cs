@@ -359,6 +359,9 @@ namespace QuateRo.Launcher.UI
                 Application.Current.Exit -= Application_Exit;
 
                 PostNotifyData(NotifyIconAction.Delete);
+                // Built anew on the next Add, so a balloon's timeout doesn't stand in the version
+                // field that SetVersion sends.
+                notifyData = null;
 
                 Helpers.DisposeAndClear(ref window);
             }

@@ -126,8 +126,10 @@ namespace QuateRo.Launcher.UI.Overlays
 				throw new InvalidOperationException( "A task is already set." );
 
 			this.Task = task;
-			// A task that has already finished leaves the overlay closable right away.
+			// A task that has already finished leaves the overlay closable right away; one that
+			// is already running shows as running.
 			this.CanClose = !task.IsRunning;
+			this.IsTaskRunning = task.IsRunning;
 
 			task.IsRunningChanged += new EventHandler( task_IsTaskRunningChanged );
 			task.TaskSucceeded += new StatusEventHandler( task_TaskSucceeded );

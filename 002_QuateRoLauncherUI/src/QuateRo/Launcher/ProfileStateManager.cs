@@ -327,6 +327,10 @@ namespace QuateRo.Launcher
 
 		void InitMessaging(ConnectionParameters connectParams)
 		{
+			// A retry for a session or queue that has ended meanwhile starts nothing.
+			if (signInProfile == null || signInProfile.ServerQueue != connectParams)
+				return;
+
 			if (mqListener == null)
 			{
 				mqListener = new Listener();
@@ -388,7 +392,7 @@ namespace QuateRo.Launcher
 		void StartMessagingConnection(object param)
 		{
 			var connectParams = (ConnectionParameters)param;
-			Connection conn;
+			Connection conn = null;
 			try
 			{
 				conn = new Connection(connectParams);
@@ -396,7 +400,9 @@ namespace QuateRo.Launcher
 			}
 			catch
 			{
-				Helpers.DisposeAndClearIgnoreExceptions(ref mqConn);
+				// The failed connection is this attempt's own; the shared field belongs to the
+				// dispatcher.
+				Helpers.DisposeAndClearIgnoreExceptions(ref conn);
 
 				DispatcherHelpers.DeferredInvoke(Dispatcher, NetHelpers.RequestTimeout,
 				                                 delegate
@@ -408,10 +414,19 @@ namespace QuateRo.Launcher
 				return;
 			}
 
-			// Stored before InitMessaging is rescheduled, so that call takes the path that starts
-			// the listener and sender.
-			mqConn = conn;
-			DispatcherHelpers.DeferredInvoke(Dispatcher, delegate { InitMessaging(connectParams); });
+			// Stored on the dispatcher before InitMessaging runs, so that call takes the path that
+			// starts the listener and sender; a connection for a session or queue that has ended
+			// meanwhile is closed instead.
+			DispatcherHelpers.DeferredInvoke(Dispatcher, delegate
+			{
+				if (signInProfile == null || signInProfile.ServerQueue != connectParams)
+				{
+					conn.Stop();
+					return;
+				}
+				mqConn = conn;
+				InitMessaging(connectParams);
+			});
 		}
 
 		void ShutdownMessaging()
