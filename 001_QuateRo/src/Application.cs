@@ -450,12 +450,14 @@ namespace QuateRo
 
             try
             {
-                var proc = Process.Start(psi);
                 // A nested dispatcher loop keeps the UI pumping while the caller blocks until the
                 // child exits. The child's exit code is returned, and null means the launch
                 // failed. A declined UAC prompt surfaces as Win32Exception.
-                DispatcherHelpers.RunModalLoopUntil(() => proc.HasExited);
-                return proc.ExitCode;
+                using (var proc = Process.Start(psi))
+                {
+                    DispatcherHelpers.RunModalLoopUntil(() => proc.HasExited);
+                    return proc.ExitCode;
+                }
             }
             catch (System.ComponentModel.Win32Exception ex)
             {

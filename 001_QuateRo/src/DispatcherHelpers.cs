@@ -66,9 +66,9 @@ namespace QuateRo
 			var timer = new DispatcherTimer(DispatcherPriority.Normal, dispatcher) { Interval = delay };
 			timer.Tick += delegate(object s, EventArgs e)
 			{
-				// The action runs before Stop, so if it throws the timer keeps ticking.
-				action();
+				// Stopped before the action runs, so an action that throws isn't run again.
 				((DispatcherTimer)s).Stop();
+				action();
 			};
 			timer.Start();
 		}

@@ -138,9 +138,9 @@ namespace QuateRo
 
 		private void HandleRunCompleted(Exception error)
 		{
-			OnCompleted(new FetchRequestCompletedEventArgs(this, error));
-			// Cleared after the handler runs, so IsRunning is still true inside Completed.
+			// Cleared before the handler runs, so a Completed handler may Start the request again.
 			runState = null;
+			OnCompleted(new FetchRequestCompletedEventArgs(this, error));
 		}
 
 		private sealed class RunState
@@ -304,14 +304,19 @@ namespace QuateRo
 					eventArgs.Cancel = false;
 				}
 				owner.OnFailing(eventArgs);
-				if (eventArgs.Cancel)
+				// The error response is closed once the handlers have seen it, which gives its
+				// connection back.
+				using (exAllowingAbort != null ? exAllowingAbort.Response : null)
 				{
-					owner.HandleRunCompleted(error);
-					return;
+					if (eventArgs.Cancel)
+					{
+						owner.HandleRunCompleted(error);
+						return;
+					}
+					// Listeners can change Cancel or RetryDelay inside Failing; if they leave them
+					// alone, a retry follows after the default delay.
+					owner.ScheduleRetry(eventArgs.RetryDelay);
 				}
-				// Listeners can change Cancel or RetryDelay inside Failing; if they leave them
-				// alone, a retry follows after the default delay.
-				owner.ScheduleRetry(eventArgs.RetryDelay);
 			}
 
 			/* Request.Timeout seems really spurious (bugs in HTTP stack), so we are doing it ourselves */

@@ -70,9 +70,11 @@ namespace QuateRo
 			if (count == 0)
 				return new byte[0];
 			var arr = new byte[count];
-			// A single Read may return fewer bytes than asked, and the array is then shrunk to
-			// what arrived.
-			int read = stream.Read(arr, 0, count);
+			// A single Read may return fewer bytes than asked, so it is repeated; the array is
+			// shrunk to what arrived only when the stream ends first.
+			int read = 0, n;
+			while (read < count && (n = stream.Read(arr, read, count - read)) > 0)
+				read += n;
 			if (read < count)
 				Array.Resize(ref arr, read);
 			return arr;

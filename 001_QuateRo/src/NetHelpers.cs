@@ -114,7 +114,8 @@ public static class NetHelpers
 				req.ContentLength = body.Length;
 				req.Accept = "*/*";
 				// The body is sent here, so callers only need to fetch the response.
-				body.WriteTo(req.GetRequestStream());
+				using (var requestStream = req.GetRequestStream())
+						body.WriteTo(requestStream);
 				return req;
 		}
 }

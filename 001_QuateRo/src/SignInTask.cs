@@ -78,8 +78,10 @@ namespace QuateRo
 						throw new CodedErrorException(LoginFailureCode.InvalidResponse, ex);
 
 					case WebExceptionStatus.ProtocolError:
-						if ((ex.Response as HttpWebResponse).StatusCode == HttpStatusCode.Unauthorized)
-							throw new CodedErrorException(LoginFailureCode.InvalidCredentials);
+						// The error response is closed once its status is read.
+						using (var response = (HttpWebResponse)ex.Response)
+							if (response.StatusCode == HttpStatusCode.Unauthorized)
+								throw new CodedErrorException(LoginFailureCode.InvalidCredentials);
 
 						break;
 				}

@@ -256,7 +256,7 @@ namespace QuateRo.ProductLauncher
 		}
 		/// <summary>
 		/// A launchable update asks for confirmation first; a preloaded upgrade starts without a
-		/// prompt. Lack of disk space is reported to the user.
+		/// prompt. Lack of disk space, and any other failure, is reported to the user.
 		/// </summary>
 		private static void UpgradeProductCommand_Executed(object sender, ExecutedRoutedEventArgs e)
 		{
@@ -285,8 +285,10 @@ namespace QuateRo.ProductLauncher
 				{
 					window.ShowInsufficientDiskSpaceError(product);
 				}
-				catch
+				catch (Exception error)
 				{
+					// Any other failure is shown too, so the update isn't taken for started.
+					MessageBox.Show(window, error.Message, window.Title, MessageBoxButton.OK, MessageBoxImage.Error);
 				}
 			}
 			
@@ -301,8 +303,10 @@ namespace QuateRo.ProductLauncher
 				{
 					window.ShowInsufficientDiskSpaceError(product);
 				}
-				catch
+				catch (Exception error)
 				{
+					// Any other failure is shown too, so the update isn't taken for started.
+					MessageBox.Show(window, error.Message, window.Title, MessageBoxButton.OK, MessageBoxImage.Error);
 				}
 			}
 		}
@@ -712,6 +716,8 @@ namespace QuateRo.ProductLauncher
 		{
 			base.OnClosed(e);
 
+			// Cleared while AllProducts is still set, so the Status handler leaves the product.
+			ActiveProduct = null;
 			if (AllProducts != null)
 				AllProducts.CollectionChanged -= new NotifyCollectionChangedEventHandler(AllProducts_CollectionChanged);
 

@@ -178,6 +178,7 @@ namespace QuateRo.Storage {
             // Paths are strings and are copied as they are. Each volume is cloned, so edits to the
             // copy leave this instance unchanged.
             var result = new Configuration();
+            result.MoveGames = MoveGames;
             result.StoragePaths.AddRange(StoragePaths);
             result.Volumes.AddRange(Volumes.Select(v => v.Clone()));
             return result;

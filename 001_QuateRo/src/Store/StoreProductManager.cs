@@ -76,8 +76,10 @@ namespace QuateRo.Store
 
         private void StopFeatured()
         {
-            if (salesFetch != null)
-                salesFetch.Abort();
+            // An aborted fetch is dropped, so a later start or recheck fetches again; one that
+            // can't be aborted any more clears itself as it completes.
+            if (salesFetch != null && salesFetch.Abort())
+                salesFetch = null;
         }
 
         class SaleInfo

@@ -99,26 +99,29 @@ namespace QuateRo.SystemInfo
             req.ContentLength = length;
             req.AllowAutoRedirect = false;
 
-            Stream s = req.GetRequestStream();
-            if (files.Count > 0)
+            // The request stream is closed once the body is written, or when writing it fails.
+            using (Stream s = req.GetRequestStream())
             {
-                foreach (PostDataFileParam file in files)
+                if (files.Count > 0)
                 {
-                    using (Stream headerStream = ToStream(file.Header))
+                    foreach (PostDataFileParam file in files)
                     {
-                        Send(headerStream, s);
+                        using (Stream headerStream = ToStream(file.Header))
+                        {
+                            Send(headerStream, s);
+                        }
+
+                        Send(file.Stream, s);
+                        // The file stream is closed here, after its bytes are copied, so the caller's
+                        // stream is unusable afterwards.
+                        file.Stream.Close();
                     }
-
-                    Send(file.Stream, s);
-                    // The file stream is closed here, after its bytes are copied, so the caller's
-                    // stream is unusable afterwards.
-                    file.Stream.Close();
                 }
-            }
 
-            using (Stream paramterStream = ToStream(parameters))
-            {
-                Send(paramterStream, s);
+                using (Stream paramterStream = ToStream(parameters))
+                {
+                    Send(paramterStream, s);
+                }
             }
 
             // Get response from server - let caller handle this

@@ -145,7 +145,7 @@ namespace QuateRo.UI {
 				case "a":
 					span = new Hyperlink();
 					(span as Hyperlink).Command = UiHelpers.OpenUrlCommand;
-					(span as Hyperlink).CommandParameter = wrapped.Attribute("href").Value;
+					(span as Hyperlink).CommandParameter = (string)wrapped.Attribute("href");
 					break;
 				default:
 					return null;
