@@ -128,14 +128,16 @@ namespace QuateRo.SystemInfo
 
       try
       {
-        post.Post(uri);
+        // Nothing is read from the reply, so it is closed at once.
+        post.Post(uri).Close();
       }
       catch (WebException ex)
       {
-        // Unauthorized and every other web failure are both wrapped as CodedErrorException.
-        var response = ex.Response as HttpWebResponse;
-        if (response != null && response.StatusCode == HttpStatusCode.Unauthorized)
-          throw new CodedErrorException(ex);
+        // Unauthorized and every other web failure are both wrapped as CodedErrorException; the
+        // error response is closed first.
+        using (var response = ex.Response as HttpWebResponse)
+          if (response != null && response.StatusCode == HttpStatusCode.Unauthorized)
+            throw new CodedErrorException(ex);
         throw new CodedErrorException(ex);
       }
       catch (CodedErrorException ex)
