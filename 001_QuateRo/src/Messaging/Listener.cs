@@ -86,10 +86,12 @@ namespace QuateRo.Messaging
 		/// <summary>
 		/// Runs until the queue closes or Stop clears consumeThread; a message is acked as soon as
 		/// it has been queued to the dispatcher, so a failure in its handler does not cause
-		/// redelivery.
+		/// redelivery. Reads the consumer and channel into locals because Stop nulls the fields.
 		/// </summary>
 		private void ConsumeWorker()
 		{
+			var consumer = this.consumer;
+			var channel = this.channel;
 			while (consumeThread != null)
 			{
 				try
