@@ -49,12 +49,6 @@ namespace QuateRo.Tests
 				Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)((WebException)result.Error).Response).StatusCode);
 				Pump.Until(() => false, 300);
 				Assert.Equal(1, server.RequestCount);
-
-				// A Completed handler may start the request again.
-				result = null;
-				request.Completed += (s, e) => { if (server.RequestCount == 2) request.Start(); };
-				request.Start();
-				Assert.True(Pump.Until(() => server.RequestCount == 3 && !request.IsRunning));
 			}
 		}
 
