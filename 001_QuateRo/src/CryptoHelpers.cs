@@ -85,7 +85,7 @@ namespace QuateRo
 				using(var provider = new SHA1Managed())
 				{
 					return provider.ComputeHash(buf);
-				};
+				}
 			}
 			finally
 			{

@@ -277,10 +277,10 @@ namespace QuateRo
 					return;
 				}
 				var eventArgs = new FetchRequestFailingEventArgs(owner, error);
-				var exAllowingAbort = error as WebException;
-				if (exAllowingAbort != null)
+				var webError = error as WebException;
+				if (webError != null)
 				{
-					var httpResp = exAllowingAbort.Response as HttpWebResponse;
+					var httpResp = webError.Response as HttpWebResponse;
 					if (httpResp != null)
 					{
 						switch(httpResp.StatusCode)
@@ -306,7 +306,7 @@ namespace QuateRo
 				owner.OnFailing(eventArgs);
 				// The error response is closed once the handlers have seen it, which gives its
 				// connection back.
-				using (exAllowingAbort != null ? exAllowingAbort.Response : null)
+				using (webError != null ? webError.Response : null)
 				{
 					if (eventArgs.Cancel)
 					{

@@ -95,13 +95,13 @@ public sealed class PortMapping : DispatcherObject
 						return;
 				RemoveMapping(this);
 				// Timers are only stopped while the dispatcher is still running.
-				var dispatcherDown = !Dispatcher.HasShutdownStarted && !Dispatcher.HasShutdownFinished;
+				var dispatcherRunning = !Dispatcher.HasShutdownStarted && !Dispatcher.HasShutdownFinished;
 				var timers = refreshTimers;
 				refreshTimers = new Dictionary<INatDevice, DispatcherTimer>();
 				foreach (var timerKV in timers) {
 						UnmapOnDevice(timerKV.Key, false);
 						// Would blow up if not running on the dispatcher
-						if (dispatcherDown)
+						if (dispatcherRunning)
 								timerKV.Value.Stop();
 				}
 				Dispatcher.ShutdownFinished -= Dispatcher_ShutdownFinished;

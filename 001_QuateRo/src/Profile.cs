@@ -96,17 +96,17 @@ namespace QuateRo
 		}
 
 
-		private string httpKey;
+		private string webSeedsKey;
 		public string WebSeedsKey
 		{
 			get
 			{
-				return httpKey;
+				return webSeedsKey;
 			}
 			private set
 			{
-				if (httpKey == value) return;
-				httpKey = value;
+				if (webSeedsKey == value) return;
+				webSeedsKey = value;
 				OnPropertyChanged(WebSeedsKey_ChangedArgs);
 			}
 		}

@@ -218,9 +218,9 @@ namespace QuateRo
 				ZeroFormat = "-",
 				Units =
 				{
-					new Unit { Scale = (double)(1 << 30), Format = "{0:0.00} GB/s"},
-					new Unit { Scale = (double)(1 << 20), Format = "{0:0.00} MB/s"},
-					new Unit { Scale = (double)(1 << 10), Format = "{0:0.00} KB/s"},
+					new Unit { Scale = 1 << 30, Format = "{0:0.00} GB/s"},
+					new Unit { Scale = 1 << 20, Format = "{0:0.00} MB/s"},
+					new Unit { Scale = 1 << 10, Format = "{0:0.00} KB/s"},
 				}
 			};
 
@@ -230,10 +230,10 @@ namespace QuateRo
 				ZeroFormat = "0 B",
 				Units =
 				{
-					new Unit { Scale = (double)(1L << 40), Format = "{0:0.0} TB"},
-					new Unit { Scale = (double)(1L << 30), Format = "{0:0.0} GB"},
-					new Unit { Scale = (double)(1L << 20), Format = "{0:0} MB"},
-					new Unit { Scale = (double)(1L << 10), Format = "{0:0} KB"},
+					new Unit { Scale = 1L << 40, Format = "{0:0.0} TB"},
+					new Unit { Scale = 1L << 30, Format = "{0:0.0} GB"},
+					new Unit { Scale = 1L << 20, Format = "{0:0} MB"},
+					new Unit { Scale = 1L << 10, Format = "{0:0} KB"},
 				}
 			};
 

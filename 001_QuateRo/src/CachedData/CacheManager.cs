@@ -643,8 +643,7 @@ namespace QuateRo.CachedData
 
 		void FlushCachedData(CacheObjectType obj)
 		{
-			IDictionary<string, object> obj_values = obj.RawPropertyValues;
-			List<KeyValuePair<string, object>> subResources = new List<KeyValuePair<string,object>>(obj_values.Where(
+			List<KeyValuePair<string, object>> subResources = new List<KeyValuePair<string,object>>(obj.RawPropertyValues.Where(
 				delegate(KeyValuePair<string, object> p) { return p.Value is SubResource; }));
 			// A copy of the pairs is taken first because SetValue changes RawPropertyValues while
 			// it would otherwise be enumerated.
@@ -744,9 +743,9 @@ namespace QuateRo.CachedData
 			{
 				CacheID id = ParseID(elem.Attribute("id").Value);
 				XAttribute updatedAttribute = elem.Attribute("updated_at");
-				// A missing updated_at gives -1, the same as MetadataVersionForceRefresh, so such
-				// objects always count as newer.
-				long metadataVersion = updatedAttribute != null ? Int64.Parse(updatedAttribute.Value) : -1;
+				// A missing updated_at gives MetadataVersionForceRefresh, so such objects always
+				// count as newer.
+				long metadataVersion = updatedAttribute != null ? Int64.Parse(updatedAttribute.Value) : MetadataVersionForceRefresh;
 				root = CreateCacheObject(elem.Name.LocalName, id, metadataVersion);
 				result = root;
 			}

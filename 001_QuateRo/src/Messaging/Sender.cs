@@ -224,7 +224,7 @@ namespace QuateRo.Messaging
 
 			public object GetFormat(Type formatType)
 			{
-				if ((object)formatType == typeof(ICustomFormatter))
+				if (formatType == typeof(ICustomFormatter))
 					return this;
 				else
 					return null;
@@ -242,9 +242,9 @@ namespace QuateRo.Messaging
 					return string.Empty;
 
 				Type t = arg.GetType();
-				if ((object)t == typeof(DateTime))
+				if (t == typeof(DateTime))
 					return ((DateTime)arg).ToUniversalTime().ToString("u");
-				else if ((object)t == typeof(TimeSpan))
+				else if (t == typeof(TimeSpan))
 					return ((TimeSpan)arg).TotalSeconds.ToString();
 
 				var asFormattable = arg as IFormattable;

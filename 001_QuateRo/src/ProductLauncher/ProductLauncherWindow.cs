@@ -372,7 +372,6 @@ namespace QuateRo.ProductLauncher
 				if ((paramArrayObjs != null) && (paramArrayObjs.Length == 2))
 				{
 					product = paramArrayObjs[0] as Product;
-					RunCommand cmd = paramArrayObjs[1] as RunCommand;
 				}
 				else
 					product = null;

@@ -38,8 +38,7 @@ namespace QuateRo.Storage {
             var config = new Configuration();
             if (config.StoragePaths.Count == 0) {
                 try {
-                    var projectsPath = Helpers.GetInstallPath();
-                    config.StoragePaths.Add(Path.Combine(projectsPath, "Games"));
+                    config.StoragePaths.Add(Path.Combine(Helpers.GetInstallPath(), "Games"));
                 }
                 catch { }
             }

@@ -138,7 +138,7 @@ namespace QuateRo.Store
                 }
                 else
                 {
-                    path = "client/private?" + TokenQueryKey + "=" + owner.Profile.Token;
+                    path = PrivateRoot + "?" + TokenQueryKey + "=" + owner.Profile.Token;
                 }
 
                 var target = NetHelpers.GetResourceUri (path, TargetServer.SecureStore);
@@ -287,9 +287,8 @@ namespace QuateRo.Store
             get 
             {
                 var version = Application.Current.Version;
-                var cachedatafmt = version.Major * 1000000 + version.Minor*10000 + version.Build*100 +
+                return version.Major * 1000000 + version.Minor*10000 + version.Build*100 +
                     Convert.ToInt32 (version.MinorRevision.ToString ("00"));
-                return cachedatafmt;
             }
         }
 

@@ -123,7 +123,7 @@ namespace QuateRo.SystemInfo
       post.Params.Add(new PostDataFieldParam("machine_id", profile.MachineId));
       post.Params.Add(new PostDataFieldParam("token", profile.Token.Value));
       // Mem.Length is taken after the flush, so it covers the whole XML document.
-      post.Params.Add(new PostDataFileParam("systemprofile", profile.MachineId.ToString() + ".xml", Mem, Mem.Length));
+      post.Params.Add(new PostDataFileParam("systemprofile", profile.MachineId + ".xml", Mem, Mem.Length));
       var uri = NetHelpers.GetResourceUri("client/system", TargetServer.SecureStore);
 
       try

@@ -31,12 +31,12 @@ namespace QuateRo.UI
             {
                 // Detaching from the old menu stops its Closing from unchecking this button
                 // afterwards.
-                oldMenu.Closed -= cmn_Closed;
+                oldMenu.Closed -= menu_Closed;
             }
             ContextMenu newMenu = e.NewValue as ContextMenu;
             if(newMenu != null)
             {
-                newMenu.Closed += cmn_Closed;
+                newMenu.Closed += menu_Closed;
             }
 
             // If the new menu is not open, the button is unchecked so it does not stay pressed
@@ -47,7 +47,7 @@ namespace QuateRo.UI
             }
         }
 
-        private void cmn_Closed(object sender, RoutedEventArgs e)
+        private void menu_Closed(object sender, RoutedEventArgs e)
         {
             // Closing the menu in any way, including clicking elsewhere, pops the button back up.
             IsChecked = false;

@@ -203,7 +203,7 @@ namespace QuateRo.UI
                 // Convert from device unit to logical coordinates
                 point = UiHelpers.ToLogicalCoords(windowSource, point);
 
-                IntPtr? retf = null;
+                IntPtr? hitRegion = null;
 
                 // Perform a new hit testing only on this window 
                 var p = new PointHitTestParameters(point);
@@ -211,13 +211,13 @@ namespace QuateRo.UI
                     // The region is read from the topmost visual hit, not from its ancestors. The
                     // property isn't inherited, so a child inside a marked element answers Client
                     // unless it is marked itself.
-                    retf = (IntPtr)(int)NcHitTest.GetNonClientHitRegion(hit.VisualHit);
+                    hitRegion = (IntPtr)(int)NcHitTest.GetNonClientHitRegion(hit.VisualHit);
                     return HitTestResultBehavior.Stop;
                 }, p);
 
-                if (retf == null) { return false; }
+                if (hitRegion == null) { return false; }
 
-                ret = retf.Value;
+                ret = hitRegion.Value;
 
                 return true;
             }
