@@ -705,8 +705,8 @@ namespace QuateRo.Launcher.UI {
 				// A true result from the expansion dialog installs the base game; any other
 				// result, including the dialog already being open, shows the first expansion found
 				// instead and installs nothing.
-				var pressedCancel = OpenExpansionInstalledDialog(expList);
-				if (pressedCancel)
+				var pressedInstall = OpenExpansionInstalledDialog(expList);
+				if (pressedInstall)
 					status.Install(loc);
 				else
 					SwitchToGameDetails(expList[0]);
@@ -724,9 +724,9 @@ namespace QuateRo.Launcher.UI {
 				e.CanExecute = true;
 				return;
 			}
-			var pres = product.Status as PreloadedStatus;
-			if (pres != null)
-				e.CanExecute = pres.HasUpgrade;
+			var preloaded = product.Status as PreloadedStatus;
+			if (preloaded != null)
+				e.CanExecute = preloaded.HasUpgrade;
 		}
 
 		void StartStopDownloadExecuted(object sender, ExecutedRoutedEventArgs e) {
@@ -782,10 +782,10 @@ namespace QuateRo.Launcher.UI {
 			if (!CheckPrerequisites(product))
 				return;
 
-			var prof = Profile.LicensedProducts[product.ID];
+			var licensedProduct = Profile.LicensedProducts[product.ID];
 			// The key dialog appears only when the product has keys and its show-keys flag is set;
 			// cancelling it stops the launch.
-			if (prof.HasKeys && Profile.GetShowKeys(product.ID) && !OpenShowKeyDialog(product, true))
+			if (licensedProduct.HasKeys && Profile.GetShowKeys(product.ID) && !OpenShowKeyDialog(product, true))
 				return; // don't launch the product, because the user hit cancel.
 
 			try {
@@ -1117,14 +1117,14 @@ namespace QuateRo.Launcher.UI {
 
 #region Overridden framework methods
 		void Self_Closing(object sender, System.ComponentModel.CancelEventArgs e) {
-			var closeStore = Profile.LocalConfig.GetValueOrDefault("Interface", "CloseToNotificationArea", true);
+			var closeToNotificationArea = Profile.LocalConfig.GetValueOrDefault("Interface", "CloseToNotificationArea", true);
 
 			// Unless Close was called on this class, closing is always cancelled: the stored
 			// setting, true by default, hides the window, and false closes the main UI from a
 			// deferred call that runs after this Closing event has returned.
 			if (!closeForReal) {
 				e.Cancel = true;
-				if (!closeStore)
+				if (!closeToNotificationArea)
 					DispatcherHelpers.DeferredInvoke(Dispatcher, App.Current.CloseMainUI);
 				else
 					Hide();

@@ -422,9 +422,8 @@ namespace QuateRo.Launcher.UI
             }
             else if(toolTip != null)
             {
-                ContentControl tipContent;
-				if ((tipContent = toolTip) != null && tipContent.Content != null)
-                    notifyData.ToolTip = tipContent.Content.ToString();
+                if (toolTip.Content != null)
+                    notifyData.ToolTip = toolTip.Content.ToString();
                 else
                     notifyData.ToolTip = toolTip.ToString();
                 notifyData.Flags |= NotifyIconFlags.Tip;

@@ -61,10 +61,9 @@ namespace QuateRo.Launcher.UI
 			// setup the available volumes
 			foreach (DriveInfo drive in DriveInfo.GetDrives())
 			{
-				// Only fixed drives are offered, each starting with a 1 GiB limit (1 * 1024^3 =
-				// 1,073,741,824 bytes).
+				// Only fixed drives are offered, each starting with a 1 GiB limit.
 				if (drive.DriveType == DriveType.Fixed)
-					possible.Add(new VolumeSetup(drive.Name) { FreeSpaceLimit = 1 * 1024 * 1024 * 1024L });
+					possible.Add(new VolumeSetup(drive.Name) { FreeSpaceLimit = IoHelpers.Gigabyte });
 			}
 
 			// configure available volumes to match the current setup

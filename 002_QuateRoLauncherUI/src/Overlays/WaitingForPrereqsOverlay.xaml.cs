@@ -38,12 +38,12 @@ namespace QuateRo.Launcher.UI.Overlays
 				if (canClose == value)
 					return;
 				canClose = value;
-				CanCanCloseChanged(EventArgs.Empty);
+				OnCanCloseChanged(EventArgs.Empty);
 			}
 		}
 
 		public event EventHandler CanCloseChanged;
-		protected virtual void CanCanCloseChanged(EventArgs e)
+		protected virtual void OnCanCloseChanged(EventArgs e)
 		{
 			if (CanCloseChanged != null)
 				CanCloseChanged(this, e);

@@ -14,7 +14,6 @@ using QuateRo.Storage;
 using QuateRo.Store;
 using QuateRo.SystemInfo;
 using Microsoft.Win32;
-using ContainerQuateRo = QuateRo;
 
 namespace QuateRo.Launcher
 {
@@ -357,9 +356,9 @@ namespace QuateRo.Launcher
         {
             foreach (var window in Windows)
             {
-                var mainWindow = window as SignIn;
-                if (mainWindow != null)
-                    return mainWindow;
+                var signIn = window as SignIn;
+                if (signIn != null)
+                    return signIn;
             }
             return null;
         }
@@ -400,7 +399,7 @@ namespace QuateRo.Launcher
         public void ReturnToLoginScreen(bool forgetCredentials = false)
         {
             if (forgetCredentials)
-                ContainerQuateRo.SignInState.DestroyLoginCredentials();
+                QuateRo.SignInState.DestroyLoginCredentials();
             
             DispatcherHelpers.DeferredInvoke(Dispatcher,() =>
             {
@@ -818,9 +817,9 @@ namespace QuateRo.Launcher
                 if (!configuration.StoragePaths.Contains(gamesPath, StringComparer.OrdinalIgnoreCase))
                     configuration.StoragePaths.Add(gamesPath);
                 // The volume is keyed by the first character of the path, so "C:\Users\..." gives
-                // drive 'C'. The limit is 1,073,741,824 bytes.
+                // drive 'C'. The limit is a gigabyte.
                 if (CollectionHelpers.Find(configuration.Volumes, v => v.IsDriveOf(ourAppDataPath)) == -1)
-                    configuration.Volumes.Add(new VolumeSetup(ourAppDataPath[0]) { FreeSpaceLimit = 1024 * 1024 * 1024 });    // Keep 1 gigabyte free, for our installer temp directory
+                    configuration.Volumes.Add(new VolumeSetup(ourAppDataPath[0]) { FreeSpaceLimit = IoHelpers.Gigabyte });    // Keep 1 gigabyte free, for our installer temp directory
             }
 
             // Only reached when per-user storage is forbidden and the machine has no
