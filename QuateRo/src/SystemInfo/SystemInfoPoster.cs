@@ -118,9 +118,9 @@ namespace QuateRo.SystemInfo
                     }
                 }
 
-                using (Stream paramterStream = ToStream(parameters))
+                using (Stream parameterStream = ToStream(parameters))
                 {
-                    Send(paramterStream, s);
+                    Send(parameterStream, s);
                 }
             }
 

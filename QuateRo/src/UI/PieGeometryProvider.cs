@@ -118,7 +118,7 @@ namespace QuateRo.UI {
     public static readonly DependencyProperty RadiusProperty =
         DependencyProperty.Register("Radius", typeof(double),
             typeof(PieGeometryProvider),
-            new FrameworkPropertyMetadata(/** default value */(double)0.5,
+            new FrameworkPropertyMetadata(/** default value */0.5,
                 new PropertyChangedCallback(DefiningPropertyChanged)),
             new ValidateValueCallback(IsValidDouble));
 

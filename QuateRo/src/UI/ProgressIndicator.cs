@@ -11,7 +11,7 @@ namespace QuateRo.UI
 	{
 		private static readonly System.Windows.DependencyPropertyKey ProgressPropertyKey =
 			DependencyProperty.RegisterReadOnly("Progress", typeof(double), typeof(ProgressIndicator),
-				new System.Windows.UIPropertyMetadata((double)0.0));
+				new System.Windows.UIPropertyMetadata(0.0));
 		public static readonly System.Windows.DependencyProperty ProgressProperty = ProgressPropertyKey.DependencyProperty;
 		public double Progress
 		{
@@ -36,12 +36,12 @@ namespace QuateRo.UI
 		private void UpdateProgress()
 		{
 			double newProg;
-			double totalRange = (double)this.Maximum - (double)this.Minimum;
+			double totalRange = this.Maximum - this.Minimum;
 
 			if (double.IsInfinity(totalRange) || double.IsNaN(totalRange) || Math.Abs(totalRange) < .001)
 				newProg = 1.0;
 			else
-				newProg = ((double)this.Value - (double)this.Minimum) / totalRange;
+				newProg = (this.Value - this.Minimum) / totalRange;
 
 			if (newProg < 0.0)
 				newProg = 0.0;
